@@ -1,0 +1,36 @@
+using RallaTro.Common.Enums;
+using System.Text.Json;
+
+namespace RallaTro.IO.Data.DataModels;
+
+public class UserTypeDataModel : BaseDataModel
+{
+    public bool AccessBackend { get; set; }
+
+    public string InternalName => Name;
+    public List<UserTypeGroupDataModel> Groups { get; set; } = new();
+
+    public Guid ParentId { get; set; } = Guid.Empty;
+
+    public List<Guid> ParentIds { get; set; } = new();
+
+    public int SortOrder { get; set; }
+    
+    /// <summary>
+    /// Groups are deep-copied, but the clone shares the same ParentIds list instance, so changes to
+    /// one list show in both.
+    /// </summary>
+    public override UserTypeDataModel Clone()
+    {
+        return new UserTypeDataModel
+        {
+            Id = Id,
+            Name = Name,
+            SortOrder = SortOrder,
+            ParentId = ParentId,
+            ParentIds = ParentIds,
+            Groups = Groups?.Select(g => g.Clone()).ToList() ?? new List<UserTypeGroupDataModel>(),
+            AccessBackend = AccessBackend
+        };
+    }
+}

@@ -1,0 +1,121 @@
+using Microsoft.Extensions.Configuration;
+using RallaTro.Common.Abstractions.Data.Models;
+using RallaTro.IO.Data.DataModels;
+using RallaTro.IO.Data.Enums;
+
+namespace RallaTro.IO.Data.Repositories;
+
+/// <summary>
+/// Represents a creator for database tables relevant to User types. For instance the users
+/// created after registration will relate to a "UserTypes" table, which defines the "User Types" aka
+/// Groupings of users, typically for "Editor", "Telephonist", "Writer", or other "Editorial" roles, but they
+/// can be used as Member-Groups. The "UserTypes" only define the grouping, not which permissions they end up with. 
+///
+/// Each "UserType" is made up of "TemplateGroups", which in turn are made up of "TemplateFields". 
+/// Fields define key-value properties that can be saved to specific users, and which fields are availabe to the system
+/// is set via the "UserTypeTemplateField" type. 
+/// </summary>
+public class UserTypeRepository : BaseDataRepository<UserTypeDataModel>, IDataRepository<UserTypeDataModel>
+{
+    private UserTypeGroupRepository _userTypeGroupRepository;
+    
+    public UserTypeRepository(IConfiguration configuration, UserTypeGroupRepository userTypeGroupRepository,
+        IServiceProvider serviceProvider) : base(configuration, serviceProvider)
+    {
+        // Depends on the group repository so that deleting a user type can cascade to its groups
+        // and fields.
+        _userTypeGroupRepository = userTypeGroupRepository;
+        TableName = "UserTypes";
+    }
+
+    public string GetCreateTableSql() {
+        // UserTypeGroups references this table, so its groups must be removed before a user type
+        // row can be deleted.
+        return @"
+                CREATE TABLE UserTypes (
+                    Id UNIQUEIDENTIFIER PRIMARY KEY DEFAULT NEWID(),
+                    Name NVARCHAR(256) NOT NULL,
+                    Type NVARCHAR(256) NOT NULL,
+                    SortOrder int NOT NULL
+                );";
+    }
+
+    /// <summary>
+    /// Creates a new <see cref="UserTypeDataModel"/> record
+    /// </summary>
+    /// <param name="userTypeDataModel"></param>
+    /// <returns>True on successful creation</returns>
+    public bool Create(UserTypeDataModel userTypeDataModel)
+    {
+        string sql = @"INSERT INTO UserTypes (Id, Name, Type, SortOrder) VALUES (@Id, @Name, @Type, @SortOrder)";
+        // Unlike the other repositories, this call omits the third argument to Create, so the base
+        // default applies.
+        Create(sql, userTypeDataModel);
+        return true;
+    }
+
+    public bool CreateOrSave(UserTypeDataModel userTypeDataModel)
+    {
+        if (GetById(userTypeDataModel.Id) == null)
+        {
+            return Create(userTypeDataModel);
+        }
+
+        // Only Name, Type and SortOrder are written. Groups on the model are saved through
+        // UserTypeGroupRepository.Save.
+        return Update(userTypeDataModel);
+    }
+
+    /// <summary>
+    /// Selects an entity by the given <see cref="Guid"/>
+    /// </summary>
+    /// <param name="id"></param>
+    /// <returns>An <see cref="UserTypeDataModel"/> or null if not found</returns>
+    public new UserTypeDataModel GetById(Guid id)
+    {
+        return base.GetById(id);
+    }
+
+    /// <summary>
+    /// Deletes the UserType and related data of the given <see cref="Guid"/>, ie. the Id passed. 
+    /// </summary>
+    /// <param name="id"></param>
+    /// <returns></returns>
+    public bool Delete(Guid id)
+    {
+        // Delete template group fields and related
+        _userTypeGroupRepository.DeleteByUserTypeId(id);
+        // Runs after the groups and their fields are gone, because the foreign key on
+        // UserTypeGroups.UserTypeId blocks deleting a referenced user type.
+        return base.Delete(id);
+    }
+
+    /// <summary>
+    /// Saves information contained in the given <see cref="UserTypeDataModel"/>, which includes <see cref="UserTypeDataModel.Name"/>,
+    /// <see cref="UserTypeDataModel.SortOrder"/> and <see cref="UserTypeDataModel.Type"/>
+    /// </summary>
+    /// <param name="userType"></param>
+    /// <returns>True if saved(or created) succesfully</returns>
+    public bool Save(UserTypeDataModel userType)
+    {
+        var whereClause = new {userType.Id};
+        // The update is skipped when the stored row equals the given model, and then false is
+        // returned. A missing row makes GetSingle return null, so calling Equals on it throws.
+        if (!GetSingle(whereClause).Equals(userType))
+        {
+            string sql = @"UPDATE UserTypes SET Name = @Name, Type = @Type, SortOrder = @SortOrder WHERE Id = @Id";
+            // The whole model is passed as parameters, so its Id, Name, Type and SortOrder
+            // properties bind to the placeholders in the SQL.
+            Update(userType.Id, sql, userType);
+            return true;
+        }
+        return false;
+    }
+
+    public bool Update(UserTypeDataModel userTypeDataModel)
+    {
+        string sql = @"UPDATE UserTypes SET Name = @Name, Type = @Type, SortOrder = @SortOrder WHERE Id = @Id";
+        var parameters = new {userTypeDataModel.Id, userTypeDataModel.Name, userTypeDataModel.Type, userTypeDataModel.SortOrder};
+        return Update(userTypeDataModel.Id, sql, parameters);
+    }
+}
