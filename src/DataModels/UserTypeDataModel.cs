@@ -1,4 +1,3 @@
-using RallaTro.Common.Enums;
 using System.Text.Json;
 
 namespace RallaTro.IO.Data.DataModels;

@@ -1,4 +1,3 @@
-using RallaTro.Common.Enums;
 
 namespace RallaTro.IO.Data.DataModels;
 

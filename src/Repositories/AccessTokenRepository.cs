@@ -32,7 +32,7 @@ public class AccessTokenRepository : BaseDataRepository<AccessTokenDataModel>
         var sql = "INSERT INTO AccessTokens (Id, AccessToken, ApiKeyId, ValidUntil) VALUES (@Id, @AccessToken, @ApiKeyId, @ValidUntil)";
         // Id is inserted explicitly, so the model must carry its Id; the column default NEWID() is
         // not used. The result of the base Create is ignored and true is always returned.
-        this.Create(sql, apiKeyDataModel, cacheAll: true);
+        this.Create(sql, apiKeyDataModel, reInitCache: true);
 
         return true;
     }

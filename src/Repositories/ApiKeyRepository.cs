@@ -38,7 +38,7 @@ public class ApiKeyRepository : BaseDataRepository<ApiKeyDataModel>
     public int Count(bool isPublicAccess = false)
     {
         var attributes = new { IsPublicAccess = isPublicAccess };
-        return this.Count(attributes, ChainingEnum.AND, cacheAll: true);
+        return this.Count(attributes, ChainingEnum.AND, useCache: true);
     }
     /// <summary>
     /// The 'new' keyword hides the base method, so calls made through a base-class reference bypass
@@ -59,7 +59,7 @@ public class ApiKeyRepository : BaseDataRepository<ApiKeyDataModel>
         // Id must be set by the caller because it is inserted explicitly.
         var sql = "INSERT INTO ApiKeys (Id, Name, ClientId, ClientSecret, ClientRedirectUrl, TokenLifeTime, IsPublicAccess, AccessPermissions) " +
             "VALUES (@Id, @Name, @ClientId, @ClientSecret, @ClientRedirectUrl, @TokenLifeTime, @IsPublicAccess, @AccessPermissions)";
-        this.Create(sql, apiKeyDataModel, cacheAll: true);
+        this.Create(sql, apiKeyDataModel, reInitCache: true);
         return true;
     }
 

@@ -11,7 +11,7 @@ namespace RallaTro.IO.Data.Repositories
     /// <summary>
     /// Holds user groups, each with a name and serialized access permissions.
     /// </summary>
-    public class GroupRepository : Abstractions.BaseDataRepository<GroupDataModel>
+    public class GroupRepository : BaseDataRepository<GroupDataModel>
     {
         public GroupRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
         {

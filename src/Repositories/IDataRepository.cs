@@ -3,7 +3,7 @@ namespace RallaTro.IO.Data.Repositories;
 /// <summary>
 /// Table setup SQL and cache figures exposed by a data store.
 /// </summary>
-public interface IDataRepository
+public interface IDataRepository<T>
 {
     string GetCreateTableSql();
 

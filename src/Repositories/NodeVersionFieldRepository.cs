@@ -111,14 +111,14 @@ public class NodeVersionFieldRepository : BaseDataRepository<NodeFieldDataModel>
         var filter = new { FieldId = fieldId };
 
         // A page size of -1 returns every matching row without paging.
-        return Get(filter, chaining: ChainingEnum.AND, orderBy: "Id", pageSize: -1, includeFields: true);
+        return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "Id", amount: -1, useCache: true);
     }
 
     public IEnumerable<NodeFieldDataModel> GetByVersionId(Guid versionId)
     {
         var filter = new { VersionId = versionId };
 
-        return Get(filter, chaining: ChainingEnum.AND, orderBy: "SortOrder", pageSize: -1, includeFields: true);
+        return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "SortOrder", amount: -1, useCache: true);
     }
 
     /// <summary>
@@ -200,7 +200,7 @@ WHERE nvf.Value LIKE '%____-____-____-____-__________%' AND nv.IsPublished = 0;"
         // as in the query above.
         var filter = new { VersionId = versionId, Value = "%____-____-____-____-__________%" };
 
-        return Get(filter, chaining: ChainingEnum.AND, orderBy: "SortOrder", pageSize: -1, includeFields: true);
+        return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "SortOrder", amount: -1, useCache: true);
     }
 
     public IEnumerable<NodeFieldDataModel> GetByContainingUUID(Guid lookup)
@@ -209,7 +209,7 @@ WHERE nvf.Value LIKE '%____-____-____-____-__________%' AND nv.IsPublished = 0;"
         // wherever it appears in the text.
         var filter = new { Value = $"%{lookup}%" };
 
-        return Get(filter, chaining: ChainingEnum.AND, orderBy: "Id", pageSize: -1, includeFields: true);
+        return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "Id", amount: -1, useCache: true);
     }
 
     public new bool Delete(Guid id)

@@ -157,7 +157,7 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
 
             versions =
                 Get(filter, chaining: ChainingEnum.AND,
-                    orderBy: "Id", pageSize: -1, includeFields: true);
+                    orderByColumn: "Id", amount: -1, useCache: true);
         }
         else
         {
@@ -170,7 +170,7 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
 
             versions =
                 Get(filter, chaining: ChainingEnum.AND,
-                    orderBy: "Id", pageSize: -1, includeFields: true);
+                    orderByColumn: "Id", amount: -1, useCache: true);
         }
 
 
@@ -215,7 +215,7 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
         var map = new List<ContentVersionMapDataModel>();
         var filter = new { NodeId = id, IsDeleted = false };
 
-        var versions = Get(filter, chaining: ChainingEnum.AND, orderBy: "Id", pageSize: -1, includeFields: true);
+        var versions = Get(filter, chaining: ChainingEnum.AND, orderByColumn: "Id", amount: -1, useCache: true);
 
         // Every language gets an entry, with an empty number list when the node has no undeleted
         // version in it.
@@ -291,13 +291,13 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
                 IsDeleted = isDeleted
             };
 
-            return Get(filter, chaining: ChainingEnum.AND, orderBy: "Id", pageSize: -1, includeFields: true);
+            return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "Id", amount: -1, useCache: true);
         }
         else
         {
             var filter = new { NodeId = nodeId };
 
-            return Get(filter, chaining: ChainingEnum.AND, orderBy: "Id", pageSize: -1, includeFields: true);
+            return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "Id", amount: -1, useCache: true);
         }
     }
 
@@ -306,7 +306,7 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
         var filter = new { IsDeleted = true };
 
         var records = Get(filter, chaining: ChainingEnum.AND,
-            orderBy: "Id", pageSize: -1, includeFields: false);
+            orderByColumn: "Id", amount: -1, useCache: false);
 
         return records;
     }
@@ -315,7 +315,7 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
     {
         var filter = new { IsDeleted = true };
 
-        var count = Count(filter, chaining: ChainingEnum.AND, relations: false);
+        var count = Count(filter, chaining: ChainingEnum.AND, useCache: false);
 
         return count;
     }

@@ -37,21 +37,21 @@ public class RelationRepository : BaseDataRepository<RelationDataModel>, IDataRe
     {
         var filter = new { SourceId = sourceId };
 
-        return Get(filter, chaining: ChainingEnum.AND, orderBy: "Id", pageSize: -1, includeFields: true);
+        return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "Id", amount: -1, useCache: true);
     }
 
     public IEnumerable<RelationDataModel> GetBySourceVersion(Guid sourceId, Guid sourceVersionId)
     {
         var filter = new { SourceId = sourceId, SourceVersionId = sourceVersionId };
 
-        return Get(filter, chaining: ChainingEnum.AND, orderBy: "Id", pageSize: -1, includeFields: true);
+        return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "Id", amount: -1, useCache: true);
     }
 
     public IEnumerable<RelationDataModel> GetByTargetId(Guid targetId)
     {
         var filter = new { TargetId = targetId };
 
-        return Get(filter, chaining: ChainingEnum.AND, orderBy: "Id", pageSize: -1, includeFields: true);
+        return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "Id", amount: -1, useCache: true);
     }
 
     public new bool Delete(Guid id)
@@ -104,6 +104,6 @@ public class RelationRepository : BaseDataRepository<RelationDataModel>, IDataRe
     {
         // A null filter counts every row; relations is true here, whereas deleted versions are
         // counted with false.
-        return Count(null, chaining: ChainingEnum.AND, relations: true);
+        return Count(null, chaining: ChainingEnum.AND, useCache: true);
     }
 }

@@ -67,13 +67,13 @@ public class SettingsRepository : BaseDataRepository<SettingsDataModel>, IDataRe
     public IEnumerable<SettingsDataModel> GetPaged(object? parameters = null, int start = 0, int amount = 10)
     {
         var filters = new List<string>();
-        return GetAll(filters, parameters, chaining: ChainingEnum.AND, start: start, amount: amount, orderBy: "Name");
+        return GetAll(filters, parameters, chaining: ChainingEnum.AND, start: start, amount: amount, orderByColumn: "Name");
     }
 
     public IEnumerable<SettingsDataModel> GetAll()
     {
         // No order is given, so rows come back in whatever order the database returns them.
-        return GetAll(start: 0, pageSize: -1, orderBy: "");
+        return GetAll(begin: 0, amount: -1, orderByColumn: "");
     }
 
     /// <summary>
@@ -89,7 +89,7 @@ public class SettingsRepository : BaseDataRepository<SettingsDataModel>, IDataRe
 
     public new int Count()
     {
-        return Count(null, chaining: ChainingEnum.AND, relations: true);
+        return Count(null, chaining: ChainingEnum.AND, useCache: true);
     }
 
     public new bool Delete(Guid id)

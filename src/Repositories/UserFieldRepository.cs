@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Configuration;
-using RallaTro.Common.Abstractions.Data.Models;
 using RallaTro.IO.Data.DataModels;
 using RallaTro.IO.Data.Enums;
 

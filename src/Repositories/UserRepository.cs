@@ -4,10 +4,8 @@ using System.Security.Cryptography;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
-using RallaTro.Common.Abstractions.Data;
 using RallaTro.IO.Reflection;
 using RallaTro.IO.Security;
-using RallaTro.Common.Abstractions.Data.Models;
 using RallaTro.IO.Data.DataModels;
 using RallaTro.IO.Data.Enums;
 

@@ -1,6 +1,5 @@
 using Dapper;
 using Microsoft.Extensions.Configuration;
-using RallaTro.Common.Abstractions.Data.Models;
 using RallaTro.IO.Data.DataModels;
 using RallaTro.IO.Data.Enums;
 

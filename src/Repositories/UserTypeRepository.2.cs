@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Configuration;
-using RallaTro.IO.Data.Attributes;
 using RallaTro.IO.Data.DataModels;
 using RallaTro.IO.Data.Enums;
 using System;
@@ -12,16 +11,8 @@ namespace RallaTro.IO.Data.Repositories
     /// Repository for the UserTypes table; group membership for a type is written through the
     /// injected UserTypeGroupRepository.
     /// </summary>
-    public class UserTypeRepository : BaseDataRepository<UserTypeDataModel>, IDataRepository<UserTypeDataModel>
+    public partial class UserTypeRepository : BaseDataRepository<UserTypeDataModel>, IDataRepository<UserTypeDataModel>
     {
-        private UserTypeGroupRepository _userTypeGroupRepository;
-        public UserTypeRepository(IConfiguration configuration, UserTypeGroupRepository userTypeGroupRepository, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
-        {
-            TableName = "UserTypes";
-            _userTypeGroupRepository = userTypeGroupRepository;
-
-        }
-
         /// <summary>
         /// ParentId and SortOrder are NOT NULL, so callers must always supply them; Id defaults to
         /// NEWID() only when the insert omits it, and Create always passes it.
@@ -124,11 +115,6 @@ namespace RallaTro.IO.Data.Repositories
 
             this.Create(model);
             return model;
-        }
-
-        public new bool Delete(Guid id)
-        {
-            return base.Delete(id);
         }
 
 

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Configuration;
-using RallaTro.Common.Abstractions.Data.Models;
 using RallaTro.IO.Data.DataModels;
 using RallaTro.IO.Data.Enums;
 
@@ -15,7 +14,7 @@ namespace RallaTro.IO.Data.Repositories;
 /// Fields define key-value properties that can be saved to specific users, and which fields are availabe to the system
 /// is set via the "UserTypeTemplateField" type. 
 /// </summary>
-public class UserTypeRepository : BaseDataRepository<UserTypeDataModel>, IDataRepository<UserTypeDataModel>
+public partial class UserTypeRepository : BaseDataRepository<UserTypeDataModel>, IDataRepository<UserTypeDataModel>
 {
     private UserTypeGroupRepository _userTypeGroupRepository;
     
@@ -28,32 +27,6 @@ public class UserTypeRepository : BaseDataRepository<UserTypeDataModel>, IDataRe
         TableName = "UserTypes";
     }
 
-    public string GetCreateTableSql() {
-        // UserTypeGroups references this table, so its groups must be removed before a user type
-        // row can be deleted.
-        return @"
-                CREATE TABLE UserTypes (
-                    Id UNIQUEIDENTIFIER PRIMARY KEY DEFAULT NEWID(),
-                    Name NVARCHAR(256) NOT NULL,
-                    Type NVARCHAR(256) NOT NULL,
-                    SortOrder int NOT NULL
-                );";
-    }
-
-    /// <summary>
-    /// Creates a new <see cref="UserTypeDataModel"/> record
-    /// </summary>
-    /// <param name="userTypeDataModel"></param>
-    /// <returns>True on successful creation</returns>
-    public bool Create(UserTypeDataModel userTypeDataModel)
-    {
-        string sql = @"INSERT INTO UserTypes (Id, Name, Type, SortOrder) VALUES (@Id, @Name, @Type, @SortOrder)";
-        // Unlike the other repositories, this call omits the third argument to Create, so the base
-        // default applies.
-        Create(sql, userTypeDataModel);
-        return true;
-    }
-
     public bool CreateOrSave(UserTypeDataModel userTypeDataModel)
     {
         if (GetById(userTypeDataModel.Id) == null)
@@ -61,19 +34,9 @@ public class UserTypeRepository : BaseDataRepository<UserTypeDataModel>, IDataRe
             return Create(userTypeDataModel);
         }
 
-        // Only Name, Type and SortOrder are written. Groups on the model are saved through
+        // Only ParentId, Name, AccessBackend and SortOrder are written. Groups on the model are saved through
         // UserTypeGroupRepository.Save.
         return Update(userTypeDataModel);
-    }
-
-    /// <summary>
-    /// Selects an entity by the given <see cref="Guid"/>
-    /// </summary>
-    /// <param name="id"></param>
-    /// <returns>An <see cref="UserTypeDataModel"/> or null if not found</returns>
-    public new UserTypeDataModel GetById(Guid id)
-    {
-        return base.GetById(id);
     }
 
     /// <summary>
@@ -92,7 +55,7 @@ public class UserTypeRepository : BaseDataRepository<UserTypeDataModel>, IDataRe
 
     /// <summary>
     /// Saves information contained in the given <see cref="UserTypeDataModel"/>, which includes <see cref="UserTypeDataModel.Name"/>,
-    /// <see cref="UserTypeDataModel.SortOrder"/> and <see cref="UserTypeDataModel.Type"/>
+    /// <see cref="UserTypeDataModel.AccessBackend"/>, <see cref="UserTypeDataModel.ParentId"/> and <see cref="UserTypeDataModel.SortOrder"/>
     /// </summary>
     /// <param name="userType"></param>
     /// <returns>True if saved(or created) succesfully</returns>
@@ -103,19 +66,9 @@ public class UserTypeRepository : BaseDataRepository<UserTypeDataModel>, IDataRe
         // returned. A missing row makes GetSingle return null, so calling Equals on it throws.
         if (!GetSingle(whereClause).Equals(userType))
         {
-            string sql = @"UPDATE UserTypes SET Name = @Name, Type = @Type, SortOrder = @SortOrder WHERE Id = @Id";
-            // The whole model is passed as parameters, so its Id, Name, Type and SortOrder
-            // properties bind to the placeholders in the SQL.
-            Update(userType.Id, sql, userType);
+            Update(userType);
             return true;
         }
         return false;
-    }
-
-    public bool Update(UserTypeDataModel userTypeDataModel)
-    {
-        string sql = @"UPDATE UserTypes SET Name = @Name, Type = @Type, SortOrder = @SortOrder WHERE Id = @Id";
-        var parameters = new {userTypeDataModel.Id, userTypeDataModel.Name, userTypeDataModel.Type, userTypeDataModel.SortOrder};
-        return Update(userTypeDataModel.Id, sql, parameters);
     }
 }

@@ -1,6 +1,5 @@
 using RallaTro.IO.Data.DataModels;
 using RallaTro.IO.Data.Repositories;
-using RallaTro.IO.Security.Services;
 
 namespace RallaTro.IO.Data.Services;
 
