@@ -53,13 +53,13 @@ namespace RallaTro.IO.Data.DataModels
         public List<UserFieldDataModel> Fields { get; set; } = new List<UserFieldDataModel>();
 
         /// <summary>
-        /// Looks up by the field's own Id, not by FieldId, and returns null when none matches.
+        /// Looks up the user's value of that field by FieldId, and returns null when none matches.
         /// </summary>
         public UserFieldDataModel this[Guid fieldId]
         {
             get
             {
-                return Fields.FirstOrDefault(f => f.Id == fieldId);
+                return Fields.FirstOrDefault(f => f.FieldId == fieldId);
             }
         }
 

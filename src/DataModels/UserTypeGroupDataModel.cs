@@ -10,8 +10,7 @@ public class UserTypeGroupDataModel : BaseDataModel
     public string Value { get; set; }
     
     /// <summary>
-    /// Value is not copied, so the clone's Value is null; Fields stays null when the source is
-    /// null.
+    /// Fields stays null when the source is null.
     /// </summary>
     public override UserTypeGroupDataModel Clone()
     {
@@ -22,6 +21,7 @@ public class UserTypeGroupDataModel : BaseDataModel
             Type = Type,
             SortOrder = SortOrder,
             UserTypeId = UserTypeId,
+            Value = Value,
             Fields = Fields?.Select(f => f.Clone()).ToList()
         };
     }

@@ -9,7 +9,7 @@ namespace RallaTro.IO.Data.Repositories;
 /// <summary>
 /// Stores access tokens issued for API keys in the AccessTokens table.
 /// </summary>
-public class AccessTokenRepository : BaseDataRepository<AccessTokenDataModel>
+public class AccessTokenRepository : BaseDataRepository<AccessTokenDataModel>, IDataRepository<AccessTokenDataModel>
 {
     public AccessTokenRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
     {
@@ -89,7 +89,6 @@ public class AccessTokenRepository : BaseDataRepository<AccessTokenDataModel>
     /// </summary>
     public IEnumerable<AccessTokenDataModel> GetAll(bool isPublicAccess = false)
     {
-        var attributes = new { };
-        return this.Get(attributes, ChainingEnum.AND, 0, -1, "Id", false, true);
+        return this.GetAll(0, -1, "Id");
     }
 }

@@ -10,7 +10,7 @@ namespace RallaTro.IO.Data.Repositories;
 /// Stores API key clients with their credentials, redirect URL and permissions in the ApiKeys
 /// table.
 /// </summary>
-public class ApiKeyRepository : BaseDataRepository<ApiKeyDataModel>
+public class ApiKeyRepository : BaseDataRepository<ApiKeyDataModel>, IDataRepository<ApiKeyDataModel>
 {
     public ApiKeyRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
     {

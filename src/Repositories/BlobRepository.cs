@@ -8,7 +8,7 @@ namespace RallaTro.IO.Data.Repositories
     /// <summary>
     /// Stores uploaded file bytes and their metadata in the MediaBlobs table, keyed by Id.
     /// </summary>
-    public class BlobRepository : BaseDataRepository<BlobDataModel>
+    public class BlobRepository : BaseDataRepository<BlobDataModel>, IDataRepository<BlobDataModel>
     {
         public BlobRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
         {

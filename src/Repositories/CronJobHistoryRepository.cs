@@ -11,7 +11,7 @@ namespace RallaTro.IO.Data.Repositories
     /// <summary>
     /// Holds one row per scheduled-job run, with its success flag, message and stack trace.
     /// </summary>
-    public class CronJobHistoryRepository : BaseDataRepository<CronJobHistoryDataModel>
+    public class CronJobHistoryRepository : BaseDataRepository<CronJobHistoryDataModel>, IDataRepository<CronJobHistoryDataModel>
     {
         public CronJobHistoryRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
         {

@@ -12,7 +12,7 @@ namespace RallaTro.IO.Data.Repositories
     /// Holds system events and whether each one has been sent. Bulk deletes refresh the cache
     /// afterwards.
     /// </summary>
-    public class EventRepository : BaseDataRepository<EventDataModel>
+    public class EventRepository : BaseDataRepository<EventDataModel>, IDataRepository<EventDataModel>
     {
         public EventRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
         {

@@ -11,7 +11,7 @@ namespace RallaTro.IO.Data.Repositories
     /// <summary>
     /// Holds user groups, each with a name and serialized access permissions.
     /// </summary>
-    public class GroupRepository : BaseDataRepository<GroupDataModel>
+    public class GroupRepository : BaseDataRepository<GroupDataModel>, IDataRepository<GroupDataModel>
     {
         public GroupRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
         {
@@ -96,12 +96,12 @@ namespace RallaTro.IO.Data.Repositories
 
         /// <summary>
         /// The query is wrapped in % wildcards for a substring match. With an empty query, every
-        /// group matches. The limit argument is not applied, so all matches are returned.
+        /// group matches. A limit of -1 returns all matches.
         /// </summary>
         public IEnumerable<GroupDataModel> Search(string query, int limit)
         {
             var parameters = new { Name = "%" + query + "%" };
-            return Get(parameters, ChainingEnum.OR, 0, -1, "Id", false, true);
+            return Get(parameters, ChainingEnum.OR, 0, limit, "Id", false, true);
         }
 
         public bool SaveAccessPermissions(GroupDataModel groupDataModel)

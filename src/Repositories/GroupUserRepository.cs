@@ -13,7 +13,7 @@ namespace RallaTro.IO.Data.Repositories
     /// Links users to groups, one row per membership. Both ids must reference existing rows because
     /// of the foreign keys.
     /// </summary>
-    public class GroupUserRepository : BaseDataRepository<GroupUserDataModel>
+    public class GroupUserRepository : BaseDataRepository<GroupUserDataModel>, IDataRepository<GroupUserDataModel>
     {
         public GroupUserRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
         {

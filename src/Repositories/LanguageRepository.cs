@@ -11,7 +11,7 @@ namespace RallaTro.IO.Data.Repositories
     /// <summary>
     /// Holds site languages. Each language has a culture code and an optional fallback language.
     /// </summary>
-    public class LanguageRepository : BaseDataRepository<LanguageDataModel>
+    public class LanguageRepository : BaseDataRepository<LanguageDataModel>, IDataRepository<LanguageDataModel>
     {
         public LanguageRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
         {

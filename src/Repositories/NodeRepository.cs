@@ -13,7 +13,7 @@ namespace RallaTro.IO.Data.Repositories
     /// Holds content, media and data-set tree items. Supports soft delete through IsDeleted,
     /// DeletedAt and DeletedBy, and clears cached entries after writes.
     /// </summary>
-    public class NodeRepository : BaseDataRepository<NodeDataModel>
+    public class NodeRepository : BaseDataRepository<NodeDataModel>, IDataRepository<NodeDataModel>
     {
         public NodeRepository(IConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
         {

@@ -14,13 +14,13 @@ namespace RallaTro.IO.Data.Repositories
         }
 
         /// <summary>
-        /// The query is ordered by "Name", and start and amount page the results. The defaults
+        /// The query is ordered by "Url", and start and amount page the results. The defaults
         /// return the first 10.
         /// </summary>
         public IEnumerable<NodeUrlDataModel> GetPaged(int start = 0, int amount = 10)
         {
             var restrictedFields = new List<string>();
-            return this.GetAll(restrictedFields, null, Enums.ChainingEnum.AND, start, amount, "Name", false);
+            return this.GetAll(restrictedFields, null, Enums.ChainingEnum.AND, start, amount, "Url", false);
         }
 
         public int Count()

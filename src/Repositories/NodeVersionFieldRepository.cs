@@ -69,8 +69,7 @@ public class NodeVersionFieldRepository : BaseDataRepository<NodeFieldDataModel>
             record.FieldId = nodeFieldDataModel.FieldId;
             record.Value = nodeFieldDataModel.Value;
             record.VersionId = nodeFieldDataModel.VersionId;
-            // DataSetRowId is not copied onto the loaded record, so the update writes back the
-            // stored value rather than the incoming one.
+            record.DataSetRowId = nodeFieldDataModel.DataSetRowId;
             record.SortOrder = nodeFieldDataModel.SortOrder;
 
             var sql =

@@ -281,7 +281,6 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
 
     public IEnumerable<NodeVersionDataModel> GetVersions(Guid nodeId, bool? isPublished = null, bool isDeleted = false)
     {
-        // Without isPublished, isDeleted is ignored and deleted versions are returned too.
         if (isPublished != null)
         {
             var filter = new
@@ -295,7 +294,7 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
         }
         else
         {
-            var filter = new { NodeId = nodeId };
+            var filter = new { NodeId = nodeId, IsDeleted = isDeleted };
 
             return Get(filter, chaining: ChainingEnum.AND, orderByColumn: "Id", amount: -1, useCache: true);
         }

@@ -197,11 +197,11 @@ public class UserRepository : BaseDataRepository<UserDataModel>, IDataRepository
         RunSql(connection =>
         {
             // Only Id, Name and Email are selected, so other properties on the results keep their
-            // defaults. The limit argument is not applied to the query.
+            // defaults. A limit of -1 returns every row read.
             searchResults = connection.Query<UserDataModel>($"SELECT Id, Name, Email FROM {this.TableName} WHERE {whereClause}", parameters, buffered: true);
         });
         
-        return searchResults;
+        return limit > -1 ? searchResults.Take(limit) : searchResults;
     }
 
     /// <summary>

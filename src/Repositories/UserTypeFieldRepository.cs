@@ -72,10 +72,10 @@ public class UserTypeFieldRepository : BaseDataRepository<UserTypeFieldDataModel
     /// <returns></returns>
     public IEnumerable<UserTypeFieldDataModel> GetByUserTypeId(Guid userTypeId)
     {
-        // The table has no UserTypeId column, so this filter depends on how Get handles a property
-        // that is not a column.
-        var whereClause = new {UserTypeId = userTypeId};
-        return Get(whereClause, ChainingEnum.AND, 0, -1, "Id", false, true).OrderBy(f => f.SortOrder);
+        // Fields belong to groups, and UserTypeGroups holds the UserTypeId.
+        var groupIds = new List<Guid>();
+        RunSql(connection => groupIds = connection.Query<Guid>("SELECT Id FROM UserTypeGroups WHERE UserTypeId = @UserTypeId", new { UserTypeId = userTypeId }).ToList());
+        return groupIds.SelectMany(GetByGroupId).OrderBy(f => f.SortOrder);
     }
 
     /// <summary>

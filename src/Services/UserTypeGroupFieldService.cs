@@ -40,7 +40,7 @@ public class UserTypeGroupFieldService
     /// <returns></returns>
     public IEnumerable<UserTypeGroupDataModel> ResolveGroups(UserTypeDataModel userType)
     {
-        var groups = _groupRepository.GetByUserTypeId(userType.Id);
+        var groups = _groupRepository.GetByUserTypeId(userType.Id).ToList();
         foreach (var group in groups.Where(g => g.Type.Equals("DefaultGroup", StringComparison.InvariantCultureIgnoreCase)))
         {
             group.Fields = _fieldRepository.GetByGroupId(group.Id);
