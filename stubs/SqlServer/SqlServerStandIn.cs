@@ -263,21 +263,14 @@ sealed class TdsReader(byte[] data)
         return data.AsSpan(_pos - n, n);
     }
 
-    /// <summary>Reads one typed value as SQLite binds it: long, double, string (Guids and datetimes
+    /// <summary>Reads one typed value as SQLite binds it: long, string (Guids and datetimes
     /// in their stored text form), byte[] or null.</summary>
     public object? TypedValue()
     {
         byte type = Byte();
         switch (type)
         {
-            case 0x30: case 0x32: return (long)Byte();                       // INT1, BIT
-            case 0x34: return (long)BitConverter.ToInt16(Take(2));          // INT2
-            case 0x38: return (long)BitConverter.ToInt32(Take(4));          // INT4
-            case 0x7F: return BitConverter.ToInt64(Take(8));                // INT8
-            case 0x3B: return (double)BitConverter.ToSingle(Take(4));       // FLT4
-            case 0x3E: return BitConverter.ToDouble(Take(8));               // FLT8
-            case 0x3D: return DateTime8(Take(8));                           // DATETIME
-            case 0x26 or 0x68 or 0x24 or 0x6D or 0x6F:                      // INTN, BITN, GUID, FLTN, DATETIMN
+            case 0x26 or 0x68 or 0x24 or 0x6F:                              // INTN, BITN, GUID, DATETIMN
             {
                 Byte();   // the type's length; the value carries its own
                 int length = Byte();
@@ -291,42 +284,18 @@ sealed class TdsReader(byte[] data)
                     (0x26, _) => BitConverter.ToInt64(v),
                     (0x68, _) => v[0] != 0 ? 1L : 0L,
                     (0x24, _) => new Guid(v).ToString(),
-                    (0x6D, 4) => (double)BitConverter.ToSingle(v),
-                    (0x6D, _) => BitConverter.ToDouble(v),
                     (_, 4) => Format(new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(v)).AddMinutes(BitConverter.ToUInt16(v[2..]))),
                     _ => DateTime8(v),
                 };
             }
-            case 0x28 or 0x2A:                                              // DATEN, DATETIME2N
-            {
-                int scale = type == 0x2A ? Byte() : 0;
-                int length = Byte();
-                if (length == 0) return null;
-                var v = Take(length);
-                long time = 0;
-                for (int i = length - 4; i >= 0 && type == 0x2A; i--) time = (time << 8) | v[i];
-                int days = v[^3] | (v[^2] << 8) | (v[^1] << 16);
-                return Format(DateTime.MinValue.AddDays(days).AddTicks(time * (long)Math.Pow(10, 7 - scale)));
-            }
-            case 0x6A or 0x6C:                                              // DECIMALN, NUMERICN
-            {
-                Byte();
-                Byte();
-                int scale = Byte(), length = Byte();
-                if (length == 0) return null;
-                var v = Take(length);
-                decimal magnitude = 0;
-                for (int i = length - 1; i >= 1; i--) magnitude = magnitude * 256 + v[i];
-                return (double)((v[0] == 1 ? magnitude : -magnitude) / (decimal)Math.Pow(10, scale));
-            }
-            case 0xE7 or 0xEF or 0xA7 or 0xAF or 0xA5 or 0xAD:              // (N)(VAR)CHAR, (VAR)BINARY
+            case 0xE7 or 0xA5:                                              // NVARCHAR, VARBINARY
             {
                 int max = U16();
-                bool text = type is 0xE7 or 0xEF or 0xA7 or 0xAF;
+                bool text = type == 0xE7;
                 if (text) Take(5);   // collation
                 byte[]? bytes = max == 0xFFFF ? Plp() : VarBytes();
                 if (bytes == null || !text) return bytes;
-                return (type is 0xE7 or 0xEF ? Encoding.Unicode : Encoding.Latin1).GetString(bytes);
+                return Encoding.Unicode.GetString(bytes);
             }
             default:
                 throw new TSqlException(50000, $"The stand-in does not take parameters of TDS type 0x{type:X2}.");

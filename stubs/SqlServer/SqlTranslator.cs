@@ -33,7 +33,6 @@ static class SqlTranslator
         { "CONSTRAINT", "PRIMARY", "FOREIGN", "UNIQUE", "CHECK", "INDEX" };
     static readonly HashSet<string> StatementStarts = new(NoCase)
         { "SELECT", "INSERT", "UPDATE", "DELETE", "DROP", "CREATE", "ALTER", "TRUNCATE", "WITH" };
-    static readonly Dictionary<string, string> Functions = new(NoCase) { ["ISNULL"] = "IFNULL", ["LEN"] = "LENGTH" };
 
     /// <summary>Splits a batch at its semicolons and translates each statement.</summary>
     public static List<Statement> Translate(string batch)
@@ -67,7 +66,6 @@ static class SqlTranslator
     static Statement TranslateOne(List<Tok> toks)
     {
         var kind = StatementKind.Other;
-        if (toks[0].Is("SET")) return new Statement("", kind);   // session options (SET NOCOUNT ON ...): ignored
         if (toks[0].Is("TRUNCATE") && Next(toks, 0) is var t && t < toks.Count && toks[t].Is("TABLE"))
         {
             // TRUNCATE TABLE T empties T like DELETE FROM T, but reports no row count.
@@ -88,7 +86,6 @@ static class SqlTranslator
     {
         var o = new List<Tok>();
         var orderBy = new Stack<bool>([false]);    // per parenthesis level: ORDER BY seen
-        var limits = new Stack<string?>([null]);   // per parenthesis level: a pending TOP n
         for (int i = 0; i < t.Count; i++)
         {
             var k = t[i];
@@ -97,12 +94,10 @@ static class SqlTranslator
             if (k.IsSym('('))
             {
                 orderBy.Push(false);
-                limits.Push(null);
             }
             else if (k.IsSym(')') && orderBy.Count > 1)
             {
                 orderBy.Pop();
-                AddLimit(o, limits.Pop());
             }
             else if (k.Is("ORDER") && n < t.Count && t[n].Is("BY"))
             {
@@ -129,22 +124,6 @@ static class SqlTranslator
                 i = close;
                 continue;
             }
-            else if (k.Kind == K.Word && nextIsParen && Functions.TryGetValue(k.Text, out var function))
-            {
-                k = new Tok(K.Word, function);
-            }
-            else if (k.Is("COLLATE") && n < t.Count && t[n].Kind is K.Word or K.Ident)
-            {
-                // SQL Server collations become SQLite's NOCASE (case-insensitive ones) or BINARY.
-                bool ci = t[n].Text.Contains("_CI", StringComparison.OrdinalIgnoreCase) || t[n].Is("NOCASE");
-                o.AddRange([k, Blank, new Tok(K.Word, ci ? "NOCASE" : "BINARY")]);
-                i = n;
-                continue;
-            }
-            else if (k.Is("CLUSTERED") || k.Is("NONCLUSTERED"))
-            {
-                continue;
-            }
             else if (k.Is("MAX") && Prev(o, 0) is { } p && p.IsSym('(') && Prev(o, 1)?.Kind == K.Word && n < t.Count && t[n].IsSym(')'))
             {
                 k = new Tok(K.Num, "-1");   // NVARCHAR(MAX) -> NVARCHAR(-1): a type name SQLite takes
@@ -155,15 +134,6 @@ static class SqlTranslator
                 int close = Close(t, f);
                 o.AddRange([k, Blank, new Tok(K.Sym, "("), .. Rewrite(t.GetRange(n, close - n + 1)), new Tok(K.Sym, ")")]);
                 i = close;
-                continue;
-            }
-            else if (k.Is("TOP") && Prev(o, 0) is { } s && (s.Is("SELECT") || s.Is("DISTINCT") || s.Is("ALL")) && n < t.Count)
-            {
-                // SELECT TOP n ... -> SELECT ... LIMIT n, added where this SELECT ends.
-                int end = nextIsParen ? Close(t, n) : n;
-                limits.Pop();
-                limits.Push(Join(t.GetRange(n, end - n + 1)));
-                i = end;
                 continue;
             }
             else if (k.Is("OFFSET"))
@@ -187,7 +157,6 @@ static class SqlTranslator
             }
             o.Add(k);
         }
-        AddLimit(o, limits.Pop());
         return o;
     }
 
@@ -240,11 +209,6 @@ static class SqlTranslator
             _ => "'table', 'view', 'index', 'trigger'",
         };
         return $"(SELECT rowid FROM sqlite_master WHERE type IN ({types}) AND name = '{name}' COLLATE NOCASE)";
-    }
-
-    static void AddLimit(List<Tok> o, string? limit)
-    {
-        if (limit != null) o.Add(new Tok(K.Sym, $" LIMIT {limit}"));
     }
 
     static int UntilRows(List<Tok> t, int from)

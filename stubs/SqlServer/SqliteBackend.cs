@@ -21,7 +21,6 @@ sealed class SqliteBackend : IDisposable
         _db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databaseFile, Pooling = false }.ToString());
         _db.Open();
         _db.CreateFunction("NEWID", () => Guid.NewGuid().ToString(), isDeterministic: false);
-        _db.CreateFunction("GETDATE", () => DateTime.Now.ToString(DateFormat, CultureInfo.InvariantCulture), isDeterministic: false);
         using var pragma = _db.CreateCommand();
         pragma.CommandText = "PRAGMA foreign_keys=ON";
         pragma.ExecuteNonQuery();
