@@ -183,15 +183,15 @@ public class UserRepository : BaseDataRepository<UserDataModel>, IDataRepository
             userTypeIds = new List<Guid>();
         }
         // Name and Email are ORed here and then wrapped by the type filter. For example, two type
-        // ids give "(UserTypeId = 'a' OR UserTypeId = 'b') AND Name like @Query OR Email like
-        // @Query".
+        // ids give "(UserTypeId = 'a' OR UserTypeId = 'b') AND (Name like @Query OR Email like
+        // @Query)".
         var whereClause = "Name like @Query OR Email like @Query";
         if (userTypeIds.Any())
         {
             // The type ids are formatted straight into the SQL text as quoted Guid strings, not as
             // parameters.
             var userTypeWhereClause = string.Join(" OR ", userTypeIds.Select(n => $"UserTypeId = '{n}'"));
-            whereClause = "(" + userTypeWhereClause + ") AND " + whereClause;
+            whereClause = "(" + userTypeWhereClause + ") AND (" + whereClause + ")";
         }
         
         RunSql(connection =>
