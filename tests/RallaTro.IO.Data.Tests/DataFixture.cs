@@ -18,14 +18,14 @@ public sealed class DataFixture : IDisposable
     {
         _server = new SqlServerStandIn(Path.Combine(_folder, "data.db"));
         ConnectionString = $"Server=127.0.0.1,{_server.Port};Database=RallaTro;User Id=sa;Password=x;Encrypt=False";
-        MediaCache = new MediaCacheFolder(Path.Combine(_folder, "media"));
-        Services = DataHost.Build(ConnectionString, MediaCache, logging => logging.AddSimpleConsole().SetMinimumLevel(LogLevel.Error));
+        MediaFolder = Path.Combine(_folder, "media");
+        Services = DataHost.Build(ConnectionString, new MediaCacheFolder(MediaFolder), logging => logging.AddSimpleConsole().SetMinimumLevel(LogLevel.Error));
         DataHost.RecreateTables(Services);
     }
 
     public string ConnectionString { get; }
 
-    public MediaCacheFolder MediaCache { get; }
+    public string MediaFolder { get; }
 
     public ServiceProvider Services { get; }
 
