@@ -182,7 +182,7 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
                 }
             }
         }
-        return entries;
+        return entries.Select(c => (T)c.Clone());
     }
     
     public T GetSingle(object parameters, List<string> columns = null)
@@ -235,7 +235,7 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
                 }
             }
         }
-        return entry;
+        return (T)entry?.Clone();
     }
     
     /// <summary>
@@ -297,7 +297,7 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
                 }
             }
         }
-        return entries;
+        return entries.Select(c => (T)c.Clone());
     }
     /// <summary>
     /// Paging here depends on orderByColumn: OFFSET without ORDER BY is invalid in SQL Server, so
@@ -356,12 +356,12 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
                 Size = 0
             });
         }
-        return entries;
+        return entries.Select(c => (T)c.Clone());
     }
 
     /// <summary>
-    /// Counts are not in the id mapping, so Delete(Guid) and Update do not evict them. Only
-    /// InitCache, a later InitMemoryCache, or useCache=false refreshes a cached count.
+    /// Counts are not in the id mapping; InitCache, InitMemoryCache (also run by Delete(Guid) and
+    /// Update), or useCache=false refreshes a cached count.
     /// </summary>
     public int Count(object parameters = null, ChainingEnum chaining = ChainingEnum.AND, bool useCache = true)
     {
@@ -448,8 +448,9 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
         return GetSingle(new { Id = id});
     }
     /// <summary>
-    /// Success requires the SQL to affect exactly one row. Only the keys mapped to id are evicted,
-    /// so filtered results that the changed row would now enter stay stale.
+    /// Success requires the SQL to affect exactly one row. The keys mapped to id are evicted, then
+    /// the whole memory cache is replaced, as in Delete(Guid), because the changed row may now
+    /// enter filtered results and counts.
     /// </summary>
     public bool Update(Guid id, string sql, object parameters)
     {
@@ -469,6 +470,7 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
                     }
                 }
             }
+            InitMemoryCache();
         }
         return success;
     }

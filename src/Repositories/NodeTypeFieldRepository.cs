@@ -72,7 +72,7 @@ namespace RallaTro.IO.Data.Repositories
         {
             // Listings come back ordered by SortOrder in memory, not by the "Id" ordering passed
             // to the query.
-            var fields = this.Get(new { GroupId = groupId }, Enums.ChainingEnum.AND, 0, -1, "Id", false, true);
+            var fields = this.Get(new { GroupId = groupId }, Enums.ChainingEnum.AND, 0, -1, "Id", false, true).ToList();
             foreach (var item in fields)
             {
                 CleanFieldName(item);

@@ -28,8 +28,8 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
                                     VALUES (@Id, @NodeId, @Name, @VersionNumber, @LastChange, @Created, @LanguageId, @IsPublished, @IsDeleted)";
 
         Create(sql, nodeVersionDataModel, false);
-        // Only the node's cache entry is cleared here; Save also clears the version's own entry.
         ClearCacheById(nodeVersionDataModel.NodeId);
+        ClearCacheById(nodeVersionDataModel.Id);
         return true;
     }
 
@@ -244,6 +244,7 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
     {
         // An unknown or empty Id gives null here, and the next line then throws.
         var version = GetById(versionId);
+        version.Fields = _nodeVersionFieldRepository.GetByVersionId(versionId).ToList();
 
         version.IsDeleted = true;
         version.DeletedAt = DateTime.Now;
@@ -255,10 +256,11 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
         return GetLatestVersion(version.NodeId, culture: language.Culture);
     }
     /// <summary>
-    /// Removes the row permanently, unlike RemoveVersion.
+    /// Removes the row and its field rows permanently, unlike RemoveVersion.
     /// </summary>
     public bool DeleteFinal(Guid versionId)
     {
+        _nodeVersionFieldRepository.Delete(new { VersionId = versionId });
         var result = Delete(versionId);
         ClearCacheById(versionId);
 
@@ -268,6 +270,7 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
     public new NodeVersionDataModel? RestoreVersion(Guid versionId)
     {
         var version = GetById(versionId);
+        version.Fields = _nodeVersionFieldRepository.GetByVersionId(versionId).ToList();
             
         version.IsDeleted = false;
         // MinValue is swapped for the lowest storable date inside Save, so a restored version

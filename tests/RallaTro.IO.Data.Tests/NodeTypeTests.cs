@@ -70,7 +70,7 @@ public class NodeTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
         Assert.Equal(("maxLength", 80), (setting.Key, ((JsonElement)setting.Value!).GetInt32()));
 
         var goneFieldId = dropped.Fields.Single().Id;
-        title.Name = "Heading";
+        title.Name = "Head\ning";
         kept.Name = "Main";
         kept.Fields = [title, new NodeTypeFieldDataModel { Name = "Image", Type = "Media", SortOrder = 1 }];
         var extra = Group("Extra", "Note");

@@ -56,6 +56,7 @@ public class NodeUrlAndRelationTests(DataFixture fixture) : IClassFixture<DataFi
         other.TargetId = target;
         Assert.True(relations.Save(other));
         Assert.Equal(target, relations.GetById(other.Id)!.TargetId);
+        Assert.Equal(2, relations.GetByTargetId(target).Count());
 
         Assert.True(relations.Delete(first.Id));
         Assert.Equal([other.Id], relations.GetBySourceId(source).Select(r => r.Id));

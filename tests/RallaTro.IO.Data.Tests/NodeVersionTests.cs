@@ -61,6 +61,10 @@ public class NodeVersionTests : IClassFixture<DataFixture>
         Assert.True(_versions.CreateOrUpdate(second));
         Assert.Equal(["New title"], _fields.GetByVersionId(second.Id).Select(f => f.Value));
         Assert.Equal("Renamed", _versions.GetById(second.Id)!.Name);
+
+        var third = new NodeVersionDataModel { NodeId = _node.Id, VersionNumber = 3, LanguageId = second.LanguageId };
+        Assert.True(_versions.CreateOrUpdate(third));
+        Assert.Equal(third.Id, _versions.GetById(third.Id)!.Id);
     }
 
     [Fact]
@@ -68,6 +72,8 @@ public class NodeVersionTests : IClassFixture<DataFixture>
     {
         var kept = AddVersion(1, isPublished: true);
         var removed = AddVersion(2, isPublished: true);
+        removed.Fields = [new() { FieldId = Guid.NewGuid(), Value = "Title" }, new() { FieldId = Guid.NewGuid(), Value = "Body", SortOrder = 1 }];
+        _versions.Save(removed);
         var deletedBefore = _versions.GetDeletedCount();
 
         Assert.Equal(kept.Id, _versions.RemoveVersion(removed.Id, Guid.NewGuid()).Id);
@@ -79,9 +85,11 @@ public class NodeVersionTests : IClassFixture<DataFixture>
         Assert.False(_versions.RestoreVersion(removed.Id)!.IsDeleted);
         Assert.Equal(removed.Id, _versions.GetLatestVersion(_node.Id)!.Id);
         Assert.Equal(deletedBefore, _versions.GetDeletedCount());
+        Assert.Equal(["Title", "Body"], _fields.GetByVersionId(removed.Id).Select(f => f.Value));
 
         Assert.True(_versions.DeleteFinal(removed.Id));
         Assert.Null(_versions.GetById(removed.Id));
+        Assert.Empty(_fields.GetByVersionId(removed.Id));
         Assert.Equal(kept.Id, _versions.GetLatestVersion(_node.Id)!.Id);
     }
 

@@ -20,12 +20,12 @@ public class CacheTests(DataFixture fixture) : IClassFixture<DataFixture>
         _languages.RunSql(c => c.Execute("UPDATE Languages SET Name = @Name WHERE Id = @Id", new { Name = name, Id = id }));
 
     [Fact]
-    public void J28_SecondReadComesFromTheCacheAsACopyAndTheFiguresFollowIt()
+    public void J28_ReadsComeFromTheCacheAsCopiesAndTheFiguresFollowIt()
     {
         var language = Add("cached");
         Assert.Equal(0, _languages.GetCacheCount());
 
-        _languages.GetById(language.Id);
+        _languages.GetById(language.Id)!.Name = "changed by the caller";
         Assert.Equal(1, _languages.GetCacheCount());
         var size = _languages.GetCacheSize();
         Assert.True(size > 0);
@@ -33,7 +33,8 @@ public class CacheTests(DataFixture fixture) : IClassFixture<DataFixture>
         ChangeBehindTheCache(language.Id, "changed in the table");
         Assert.Equal("stored", _languages.GetById(language.Id).Name);
 
-        Assert.NotEmpty(_languages.GetAll());
+        _languages.GetAll().Single(l => l.Id == language.Id).Name = "changed by the caller";
+        Assert.Equal("changed in the table", _languages.GetAll().Single(l => l.Id == language.Id).Name);
         Assert.Equal(2, _languages.GetCacheCount());
         Assert.True(_languages.GetCacheSize() > size);
         Assert.True(_languages.InitCache(false));
