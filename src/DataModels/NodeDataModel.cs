@@ -77,7 +77,7 @@ namespace RallaTro.IO.Data.DataModels
                 IsDeleted = this.IsDeleted,
                 DeletedAt = this.DeletedAt,
                 DeletedBy = this.DeletedBy,
-                ParentIds = this.ParentIds,
+                ParentIds = this.ParentIds.ToList(),
                 NodeType = this.NodeType?.Clone(),
                 Versions = this.Versions.Select(v => v.Clone()).ToList(),
                 NodeTypeId = this.NodeTypeId

@@ -40,7 +40,7 @@ namespace RallaTro.IO.Data.DataModels
 
 
         /// <summary>
-        /// Groups are cloned one by one, but ParentIds is the same list object in both copies.
+        /// Groups are cloned one by one, and ParentIds is copied into a list of its own.
         /// </summary>
         public override NodeTypeDataModel Clone()
         {
@@ -57,7 +57,7 @@ namespace RallaTro.IO.Data.DataModels
                 IsFolder = this.IsFolder,
                 HasChildren = this.HasChildren,
                 ParentId = this.ParentId,
-                ParentIds = this.ParentIds,
+                ParentIds = this.ParentIds.ToList(),
                 Path = this.Path,
                 SortOrder = this.SortOrder,
                 Groups = this.Groups.Select(g => g.Clone()).ToList(),

@@ -16,8 +16,7 @@ public class UserTypeDataModel : BaseDataModel
     public int SortOrder { get; set; }
     
     /// <summary>
-    /// Groups are deep-copied, but the clone shares the same ParentIds list instance, so changes to
-    /// one list show in both.
+    /// Groups are deep-copied, and the clone gets its own copy of the ParentIds list.
     /// </summary>
     public override UserTypeDataModel Clone()
     {
@@ -27,7 +26,7 @@ public class UserTypeDataModel : BaseDataModel
             Name = Name,
             SortOrder = SortOrder,
             ParentId = ParentId,
-            ParentIds = ParentIds,
+            ParentIds = ParentIds.ToList(),
             Groups = Groups?.Select(g => g.Clone()).ToList() ?? new List<UserTypeGroupDataModel>(),
             AccessBackend = AccessBackend
         };

@@ -51,18 +51,21 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
     }
     /// <summary>
     /// Exceptions are logged and swallowed, so callers see only the default value their lambda left
-    /// unchanged: an empty list, null, 0 or false.
+    /// unchanged: an empty list, null, 0 or false. Returns false then, and the reads hand out that
+    /// default without caching it.
     /// </summary>
-    private void ExecuteSql(Action<SqlConnection> func)
+    private bool ExecuteSql(Action<SqlConnection> func)
     {
         try
         {
             using var connection = new SqlConnection(_connectionString);
             func.Invoke(connection);
+            return true;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, ex.Message + " " + ex.StackTrace);
+            return false;
         }
     }
     
@@ -145,10 +148,14 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
         if (columns != null && columns.Any()) {
             selectColumns = string.Join(", ", columns.Select(QuoteIdentifier));
         }
-        ExecuteSql(connection =>
+        var queried = ExecuteSql(connection =>
         {
             entries = connection.Query<T>("SELECT "+ selectColumns + " FROM " + TableName + whereString + orderBy + offset, parameters);
         });
+        if (!queried)
+        {
+            return entries;
+        }
         // Storing the result and recording its row ids happen under one lock, so an eviction can't
         // run between the two steps and leave an entry it never finds.
         lock (_cacheKeyMappingLock) {
@@ -204,10 +211,14 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
         // returns null.
         var propertyNames = parameters.GetType().GetProperties().Select(p => p.Name);
         var whereClause = propertyNames.Select(n => n+ " = @" + n);
-        ExecuteSql(connection =>
+        var queried = ExecuteSql(connection =>
         {
             entry = connection.QueryFirstOrDefault<T>("SELECT "+ selectColumns+" FROM " + TableName + " WHERE " + string.Join(" AND ", whereClause), parameters);
         });
+        if (!queried)
+        {
+            return entry;
+        }
         lock (_cacheKeyMappingLock) {
             if (entry != null)
             {
@@ -265,10 +276,14 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
         } else if (!string.IsNullOrEmpty(orderByColumn)) {
             orderBy = " ORDER BY "+QuoteIdentifier(orderByColumn)+" "+(orderByDescending ? "DESC" : "ASC");
         }
-        ExecuteSql(connection =>
+        var queried = ExecuteSql(connection =>
         {
             entries = connection.Query<T>("SELECT * FROM " + TableName + " WHERE " + string.Join(" " + chaining + " ", whereClause) + orderBy + offset, parameters);
         });
+        if (!queried)
+        {
+            return entries;
+        }
         lock (_cacheKeyMappingLock) {
             if (entries != null && entries.Any())
             {
@@ -327,10 +342,14 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
         {
             orderBy = " ORDER BY "+QuoteIdentifier(orderByColumn)+" "+(orderByDescending ? "DESC" : "ASC");
         }
-        ExecuteSql(connection =>
+        var queried = ExecuteSql(connection =>
         {
             entries = connection.Query<T>("SELECT * FROM " + TableName + orderBy + offset);
         });
+        if (!queried)
+        {
+            return entries;
+        }
         if (entries != null && entries.Any())
         {
             _memoryCache.SetSafe(cacheKey, entries, new MemoryCacheEntryOptions()
@@ -379,10 +398,14 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
                 whereString = " WHERE " + string.Join(" " + chaining + " ", whereClause);
             }   
         }
-        ExecuteSql(connection =>
+        var queried = ExecuteSql(connection =>
         {
             entries = connection.QuerySingle<int>("SELECT COUNT(*) FROM " + TableName + whereString, parameters);
         });
+        if (!queried)
+        {
+            return entries;
+        }
         _memoryCache.SetSafe(cacheKey, entries, new MemoryCacheEntryOptions()
         {
             Size = _cacheService.GetObjectSize(entries)

@@ -104,7 +104,7 @@ namespace RallaTro.IO.Data.Repositories
             // existingFields is a query result, so it is turned into a list here, before any
             // deletes, to keep the set of rows to remove from shifting.
             var fieldsToDelete = existingFields
-                .Where(c => !group.Fields.Any(f => f.Id.Equals(c.Id)))
+                .Where(c => !(group.Fields ?? new List<NodeTypeFieldDataModel>()).Any(f => f.Id.Equals(c.Id)))
                 .ToList();
 
             foreach (var f in fieldsToDelete)

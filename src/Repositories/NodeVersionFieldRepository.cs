@@ -88,13 +88,13 @@ public class NodeVersionFieldRepository : BaseDataRepository<NodeFieldDataModel>
 
     /// <summary>
     /// Removes stored fields of the version that have no match in the incoming list; the match
-    /// compares each incoming FieldId with the stored row Id.
+    /// compares each incoming field's Id with the stored row Id.
     /// </summary>
     public bool DeleteUnusedFields(List<NodeFieldDataModel> fieldDataModels, Guid versionId)
     {
         // An empty incoming list matches nothing, so every field of the version is deleted.
         var unusedFields =
-            GetByVersionId(versionId).Where(sF => fieldDataModels.All(f => f.FieldId != sF.Id))
+            GetByVersionId(versionId).Where(sF => fieldDataModels.All(f => f.Id != sF.Id))
                 .ToList();
 
         foreach (var unusedField in unusedFields)

@@ -37,7 +37,8 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
     {
         if (GetById(nodeVersionDataModel.Id) == null)
         {
-            return Create(nodeVersionDataModel);
+            // Save's create path also stores the new version's fields.
+            return Save(nodeVersionDataModel);
         }
 
         return Save(nodeVersionDataModel);

@@ -62,9 +62,14 @@ public partial class UserTypeRepository : BaseDataRepository<UserTypeDataModel>,
     public bool Save(UserTypeDataModel userType)
     {
         var whereClause = new {userType.Id};
+        var storedUserType = GetSingle(whereClause);
+        if (storedUserType == null)
+        {
+            return Create(userType);
+        }
         // The update is skipped when the stored row equals the given model, and then false is
-        // returned. A missing row makes GetSingle return null, so calling Equals on it throws.
-        if (!GetSingle(whereClause).Equals(userType))
+        // returned.
+        if (!storedUserType.Equals(userType))
         {
             Update(userType);
             return true;

@@ -75,9 +75,8 @@ public class NodeTypeGroupFieldService
             {
                 foreach (var reusableGroup in _groupRepository.GetByNodeId(id))
                 {
-                    // Each pass overwrites group.Fields, so only the fields of the last group of
-                    // the referenced type remain.
-                    group.Fields = _fieldRepository.GetByGroupId(reusableGroup.Id);
+                    // Each pass adds the fields of one group of the referenced type.
+                    group.Fields = (group.Fields ?? new List<NodeTypeFieldDataModel>()).Concat(_fieldRepository.GetByGroupId(reusableGroup.Id)).ToList();
                 }
                 group.Name = _nodeTypeRepository.GetById(id)?.Name ?? "";
                 response.Add(group);

@@ -34,9 +34,9 @@ public class NodeTypePathService
         while (!current.ParentId.Equals(Guid.Empty))
         {
             current = _nodeTypeRepository.GetById(current.ParentId);
-            // A missing parent stops the walk. There is no self-parent check, so a type that is
-            // its own parent loops forever.
-            if (current == null)
+            // A missing parent or a type listed as its own parent ends the walk; that type's name
+            // is not added. Longer cycles are not detected.
+            if (current == null || current.ParentId.Equals(current.Id))
             {
                 break;
             }

@@ -16,12 +16,14 @@ public sealed class DataFixture : IDisposable
 
     public DataFixture()
     {
-        _server = new SqlServerStandIn(Path.Combine(_folder, "data.db"));
+        _server = new SqlServerStandIn(DatabaseFile);
         ConnectionString = $"Server=127.0.0.1,{_server.Port};Database=RallaTro;User Id=sa;Password=x;Encrypt=False";
         MediaFolder = Path.Combine(_folder, "media");
         Services = DataHost.Build(ConnectionString, new MediaCacheFolder(MediaFolder), logging => logging.AddSimpleConsole().SetMinimumLevel(LogLevel.Error));
         DataHost.RecreateTables(Services);
     }
+
+    public string DatabaseFile => Path.Combine(_folder, "data.db");
 
     public string ConnectionString { get; }
 

@@ -32,6 +32,10 @@ public class NodeTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
         Assert.Equal((true, 0), (reusable.IsReusableGroupType, reusable.SortOrder));
         Assert.Equal(["Page", "Folder"], _types.GetChildren(root.Id, true, false, false, false).Select(t => t.Name));
         Assert.Equal("/Base/Page", fixture.Get<NodeTypePathService>().GetPath(page));
+        var ownParent = _types.Create("contentType", "Loop", Guid.Empty);
+        ownParent.ParentId = ownParent.Id;
+        Assert.True(_types.Update(ownParent));
+        Assert.Equal("/Loop", fixture.Get<NodeTypePathService>().GetPath(ownParent));
 
         page.Name = "Article";
         page.IsFolder = true;
@@ -92,6 +96,8 @@ public class NodeTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
         Assert.True(_groups.CreateOrUpdate(extra));
         Assert.Equal("More", _groups.GetById(extra.Id).Name);
 
+        Assert.True(_fields.Save(new NodeTypeGroupDataModel { Id = kept.Id }));
+        Assert.Empty(_fields.GetByGroupId(kept.Id));
         Assert.True(_fields.DeleteByGroupId(extra.Id));
         Assert.Empty(_fields.GetByGroupId(extra.Id));
         Assert.True(_groups.DeleteByNodeId(type.Id));
@@ -103,7 +109,9 @@ public class NodeTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
     public void J10_ResolveDefaultAndReusableGroups()
     {
         var seo = _types.Create("contentType", "Seo", Guid.Empty, isReusable: true);
-        seo.Groups = [Group("Meta", "Description")];
+        var social = Group("Social", "Image");
+        social.SortOrder = 1;
+        seo.Groups = [Group("Meta", "Description"), social];
         _types.Save(seo);
         var article = _types.Create("contentType", "Article", Guid.Empty);
         var reference = new NodeTypeGroupDataModel { Name = "Seo reference", Type = "ReusableGroup", Value = seo.Id.ToString(), Fields = [] };
@@ -113,10 +121,9 @@ public class NodeTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
 
         var content = Assert.Single(service.ResolveGroups(article));
         Assert.Equal("Content: Title", $"{content.Name}: {string.Join(", ", content.Fields.Select(f => f.Name))}");
-        var meta = Assert.Single(service.ResolveReusableGroups(article));
-        Assert.Equal("Meta: Description", $"{meta.Name}: {string.Join(", ", meta.Fields.Select(f => f.Name))}");
+        Assert.Equal(["Meta: Description", "Social: Image"], service.ResolveReusableGroups(article).Select(g => $"{g.Name}: {string.Join(", ", g.Fields.Select(f => f.Name))}"));
         var forBuilder = Assert.Single(service.ResolveReusableGroupsForBuilder(article));
         Assert.Equal(reference.Id, forBuilder.Id);
-        Assert.Equal("Seo: Description", $"{forBuilder.Name}: {string.Join(", ", forBuilder.Fields.Select(f => f.Name))}");
+        Assert.Equal("Seo: Description, Image", $"{forBuilder.Name}: {string.Join(", ", forBuilder.Fields.Select(f => f.Name))}");
     }
 }

@@ -63,8 +63,10 @@ public class NodeVersionTests : IClassFixture<DataFixture>
         Assert.Equal("Renamed", _versions.GetById(second.Id)!.Name);
 
         var third = new NodeVersionDataModel { NodeId = _node.Id, VersionNumber = 3, LanguageId = second.LanguageId };
+        third.Fields = [new NodeFieldDataModel { FieldId = Guid.NewGuid(), Value = "Third" }];
         Assert.True(_versions.CreateOrUpdate(third));
         Assert.Equal(third.Id, _versions.GetById(third.Id)!.Id);
+        Assert.Equal(["Third"], _fields.GetByVersionId(third.Id).Select(f => f.Value));
     }
 
     [Fact]
@@ -124,6 +126,8 @@ public class NodeVersionTests : IClassFixture<DataFixture>
         var stored = _fields.GetById(publishedLink.Id);
         Assert.Equal(("changed", dataSetRowId), (stored.Value, stored.DataSetRowId));
 
+        Assert.True(_fields.DeleteUnusedFields([publishedLink], published.Id));
+        Assert.Equal([publishedLink.Id], _fields.GetByVersionId(published.Id).Select(f => f.Id));
         Assert.True(_fields.DeleteUnusedFields([], published.Id));
         Assert.Empty(_fields.GetByVersionId(published.Id));
     }

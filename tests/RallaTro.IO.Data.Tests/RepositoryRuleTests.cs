@@ -1,7 +1,12 @@
+using System.Net;
+using System.Net.Sockets;
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using RallaTro.IO.Data.DataModels;
 using RallaTro.IO.Data.Enums;
+using RallaTro.IO.Data.Example;
 using RallaTro.IO.Data.Repositories;
+using RallaTro.Stubs.SqlServer;
 
 namespace RallaTro.IO.Data.Tests;
 
@@ -69,6 +74,25 @@ public class CacheTests(DataFixture fixture) : IClassFixture<DataFixture>
         Assert.NotEmpty(_languages.GetAll());
         Assert.True(_languages.Truncate());
         Assert.Empty(_languages.GetAll());
+    }
+
+    [Fact]
+    public void AReadThatFailsIsNotCached()
+    {
+        var language = Add("reachable");
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var host = DataHost.Build($"Server=127.0.0.1,{port};Database=RallaTro;User Id=sa;Password=x;Encrypt=False;Pooling=False;Connect Timeout=1",
+            new MediaCacheFolder(fixture.MediaFolder), logging => { });
+        var languages = host.GetRequiredService<LanguageRepository>();
+
+        Assert.Null(languages.GetByCulture("reachable"));
+        Assert.Equal(0, languages.Count());
+        using var server = new SqlServerStandIn(fixture.DatabaseFile, port);
+        Assert.Equal(language.Id, languages.GetByCulture("reachable")!.Id);
+        Assert.True(languages.Count() > 0);
     }
 }
 

@@ -37,6 +37,11 @@ public class UserTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
         admin.Name = "Root" + tag;
         Assert.True(_types.CreateOrUpdate(admin, false));
         Assert.Equal([admin.Name, guest.Name, editor.Name], _types.GetChildren(parent).Select(t => t.Name));
+        var unsaved = new UserTypeDataModel { Name = "Unsaved" + tag, ParentId = parent, SortOrder = 4 };
+        Assert.True(_types.Save(unsaved));
+        Assert.Equal(unsaved.Name, _types.GetById(unsaved.Id)!.Name);
+        _types.GetById(unsaved.Id)!.ParentIds.Add(parent);
+        Assert.Empty(_types.GetById(unsaved.Id)!.ParentIds);
 
         admin.Name = "Owner" + tag;
         admin.AccessBackend = true;
