@@ -59,9 +59,6 @@ namespace RallaTro.IO.Data.DataModels
             }
         }
 
-        /// <summary>
-        /// Url is not copied, so the clone's Url is null.
-        /// </summary>
         public override NodeDataModel Clone()
         {
             return new NodeDataModel
@@ -69,6 +66,7 @@ namespace RallaTro.IO.Data.DataModels
                 Id = this.Id,
                 Name = this.Name,
                 Path = this.Path,
+                Url = this.Url,
                 SortOrder = this.SortOrder,
                 HasChildren = this.HasChildren,
                 ParentId = this.ParentId,

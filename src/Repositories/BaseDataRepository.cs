@@ -124,9 +124,9 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
         var entries = new List<T>().AsEnumerable();
         string whereString ="";
         if (parameters != null) {
-            // Property values go through ToString only to detect '%'; a null property value throws
-            // here. The values themselves are bound as Dapper parameters.
-            var propertyNames = parameters.GetType().GetProperties().Select(p => new KeyValuePair<string,string>(p.Name, p.GetValue(parameters).ToString()));
+            // Property values go through ToString only to detect '%'; a null property value counts
+            // as "". The values themselves are bound as Dapper parameters.
+            var propertyNames = parameters.GetType().GetProperties().Select(p => new KeyValuePair<string,string>(p.Name, p.GetValue(parameters)?.ToString() ?? ""));
             var whereClause = propertyNames.Select(n => n.Value.Contains('%') ? n.Key + " LIKE @" + n.Key : n.Key + " = @" + n.Key);
             if(whereClause.Any()){
                 whereString = " WHERE " + string.Join(" " + chaining + " ", whereClause);
@@ -266,7 +266,7 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
             return cacheValue.Select(c => (T)c.Clone());
         }
         var entries = new List<T>().AsEnumerable();
-        var propertyNames = parameters.GetType().GetProperties().Select(p => new KeyValuePair<string,string>(p.Name, p.GetValue(parameters).ToString()));
+        var propertyNames = parameters.GetType().GetProperties().Select(p => new KeyValuePair<string,string>(p.Name, p.GetValue(parameters)?.ToString() ?? ""));
         var whereClause = propertyNames.Select(n => n.Value.Contains('%') ? n.Key + " LIKE @" + n.Key : n.Key + " = @" + n.Key);
         var offset = "";
         var orderBy = "";
@@ -379,7 +379,7 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
     }
 
     /// <summary>
-    /// Counts are not in the id mapping; InitCache, InitMemoryCache (also run by Delete(Guid) and
+    /// Counts are not in the id mapping; InitCache, InitMemoryCache (also run by both Deletes and
     /// Update), or useCache=false refreshes a cached count.
     /// </summary>
     public int Count(object parameters = null, ChainingEnum chaining = ChainingEnum.AND, bool useCache = true)
@@ -392,7 +392,7 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
         int entries = 0;
         string whereString ="";
         if (parameters != null) {
-            var propertyNames = parameters.GetType().GetProperties().Select(p => new KeyValuePair<string,string>(p.Name, p.GetValue(parameters).ToString()));
+            var propertyNames = parameters.GetType().GetProperties().Select(p => new KeyValuePair<string,string>(p.Name, p.GetValue(parameters)?.ToString() ?? ""));
             var whereClause = propertyNames.Select(n => n.Value.Contains('%') ? n.Key + " LIKE @" + n.Key : n.Key + " = @" + n.Key);
             if(whereClause.Any()){
                 whereString = " WHERE " + string.Join(" " + chaining + " ", whereClause);
@@ -448,7 +448,7 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
         // Matching rows are read before the delete, because afterwards their ids can no longer be
         // found. This read also caches its own result, which is then evicted by the loop below.
         var entriesToDelete = Get(parameters);
-        ExecuteSql(connection =>
+        var success = ExecuteSql(connection =>
         {
             connection.Execute("DELETE FROM " + TableName + " WHERE " + string.Join(" AND ", whereClause), parameters);
         });
@@ -461,9 +461,11 @@ public abstract class BaseDataRepository<T> where T : BaseDataModel
                 }
             }
         }
-        
-        // Returns true even when the delete failed or matched nothing.
-        return true;
+        // The whole memory cache is then replaced, as in Delete(Guid), so counts and empty results
+        // that the mapping doesn't reach are dropped too. A delete that matched nothing still
+        // returns true; only a failed one returns false.
+        InitMemoryCache();
+        return success;
     }
 
     public T GetById(Guid id)

@@ -170,9 +170,10 @@ namespace RallaTro.IO.Data.Repositories
                 this.Update(nodeType);
             }
             // Groups are synced even when no stored node type was found.
-            if (updateGroups)
+            // A failed group or field step returns null, as a missing row does.
+            if (updateGroups && !_groupRepository.Save(nodeTypeToSave))
             {
-                _groupRepository.Save(nodeTypeToSave);
+                return null;
             }
             // The node type is read again so the caller gets the stored state, which is null if
             // the Id has no row.

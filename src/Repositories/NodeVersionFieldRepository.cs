@@ -170,11 +170,11 @@ WHERE nvf.Value LIKE '%____-____-____-____-__________%' AND nv.IsPublished = 0;"
         var result = publishedFieldDatas.ToList();
         foreach (var unpublishedFieldData in unpublishedFieldDatas)
         {
-            // Rows from a published version and an unpublished version never share a VersionId, so
-            // this match is normally empty and the unpublished row is added.
+            // A published row of the same node and field is the match; without one the unpublished
+            // row is added.
             var matching = publishedFieldDatas
                 ?.FirstOrDefault(f =>
-                    f.VersionId == unpublishedFieldData.VersionId && f.FieldId == unpublishedFieldData.FieldId);
+                    f.NodeId == unpublishedFieldData.NodeId && f.FieldId == unpublishedFieldData.FieldId);
             if (matching != null)
             {
                 // When a match exists, the unpublished row is kept only if its version number is
