@@ -35,12 +35,7 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
 
     public bool CreateOrUpdate(NodeVersionDataModel nodeVersionDataModel)
     {
-        if (GetById(nodeVersionDataModel.Id) == null)
-        {
-            // Save's create path also stores the new version's fields.
-            return Save(nodeVersionDataModel);
-        }
-
+        // Save inserts a new version or updates a stored one, and stores its fields either way.
         return Save(nodeVersionDataModel);
     }
 
