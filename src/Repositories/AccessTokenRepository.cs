@@ -27,12 +27,12 @@ public class AccessTokenRepository : BaseDataRepository<AccessTokenDataModel>, I
                 );";
     }
 
-    public bool Create(AccessTokenDataModel apiKeyDataModel)
+    public bool Create(AccessTokenDataModel accessTokenDataModel)
     {
         var sql = "INSERT INTO AccessTokens (Id, AccessToken, ApiKeyId, ValidUntil) VALUES (@Id, @AccessToken, @ApiKeyId, @ValidUntil)";
         // Id is inserted explicitly, so the model must carry its Id; the column default NEWID() is
         // not used. The result of the base Create is ignored and true is always returned.
-        this.Create(sql, apiKeyDataModel, reInitCache: true);
+        this.Create(sql, accessTokenDataModel, reInitCache: true);
 
         return true;
     }

@@ -80,18 +80,18 @@ namespace RallaTro.IO.Data.Repositories
         /// <summary>
         /// Changes only the name; AccessPermissions are saved by SaveAccessPermissions.
         /// </summary>
-        public bool Save(GroupDataModel userDataModel)
+        public bool Save(GroupDataModel groupDataModel)
         {
             var sql = "UPDATE Groups SET Name = @Name WHERE Id = @Id";
 
             // Create an anonymous object containing parameters
             var parameters = new
             {
-                userDataModel.Id,
-                userDataModel.Name
+                groupDataModel.Id,
+                groupDataModel.Name
             };
 
-            return Update(userDataModel.Id, sql, parameters);
+            return Update(groupDataModel.Id, sql, parameters);
         }
 
         /// <summary>

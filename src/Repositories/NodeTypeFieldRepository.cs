@@ -152,13 +152,13 @@ namespace RallaTro.IO.Data.Repositories
         /// Strips "\n" only, so a "\r" left over from a "\r\n" stays in the name. A null model or
         /// an empty name is returned as is.
         /// </summary>
-        private NodeTypeFieldDataModel CleanFieldName(NodeTypeFieldDataModel nodeFieldDataModel)
+        private NodeTypeFieldDataModel CleanFieldName(NodeTypeFieldDataModel nodeTypeFieldDataModel)
         {
-            if (string.IsNullOrEmpty(nodeFieldDataModel?.Name))
-                return nodeFieldDataModel;
+            if (string.IsNullOrEmpty(nodeTypeFieldDataModel?.Name))
+                return nodeTypeFieldDataModel;
 
-            nodeFieldDataModel.Name = nodeFieldDataModel.Name.Replace("\n", "");
-            return nodeFieldDataModel;
+            nodeTypeFieldDataModel.Name = nodeTypeFieldDataModel.Name.Replace("\n", "");
+            return nodeTypeFieldDataModel;
         }
     }
 }

@@ -94,7 +94,7 @@ public class NodeVersionFieldRepository : BaseDataRepository<NodeFieldDataModel>
     {
         // An empty incoming list matches nothing, so every field of the version is deleted.
         var unusedFields =
-            GetByVersionId(versionId).Where(sF => fieldDataModels.All(f => f.Id != sF.Id))
+            GetByVersionId(versionId).Where(storedField => fieldDataModels.All(f => f.Id != storedField.Id))
                 .ToList();
 
         foreach (var unusedField in unusedFields)

@@ -72,13 +72,13 @@ public class RelationRepository : BaseDataRepository<RelationDataModel>, IDataRe
         return base.GetById(id);
     }
 
-    public bool Create(RelationDataModel apiKeyDataModel)
+    public bool Create(RelationDataModel relationDataModel)
     {
         var sql = @"INSERT INTO Relations (Id, SourceId, SourceVersionId, SourceType, TargetId, TargetType, FieldId) 
                         VALUES (@Id, @SourceId, @SourceVersionId, @SourceType, @TargetId, @TargetType, @FieldId)";
 
         // Inserts with the same third argument as field rows.
-        Create(sql, apiKeyDataModel, true);
+        Create(sql, relationDataModel, true);
 
         return true;
     }

@@ -83,10 +83,10 @@ public class UserTypeGroupRepository : BaseDataRepository<UserTypeGroupDataModel
     {
         // Each group's fields are deleted before the group itself, because the foreign key on
         // UserTypeFields.GroupId would otherwise reject the group delete.
-        foreach (var sentTemplateGroupId in GetByUserTypeId(userTypeId))
+        foreach (var group in GetByUserTypeId(userTypeId))
         {
-            _userTypeFieldRepository.DeleteByGroupId(sentTemplateGroupId.Id);
-            Delete(sentTemplateGroupId.Id);
+            _userTypeFieldRepository.DeleteByGroupId(group.Id);
+            Delete(group.Id);
         }
         return true;
     }
@@ -148,9 +148,9 @@ public class UserTypeGroupRepository : BaseDataRepository<UserTypeGroupDataModel
     /// <see cref="UserTypeGroupDataModel.Type"/>.<br/>
     /// Does not save fields, use <see cref="UserTypeFieldRepository.Save"/>, an then this method. Though the UserTypeUtility should handle this.
     /// </summary>
-    /// <param name="nodeTypeGroupDataModel"></param>
+    /// <param name="userTypeGroupDataModel"></param>
     /// <returns></returns>
-    public bool Update(UserTypeGroupDataModel nodeTypeGroupDataModel)
+    public bool Update(UserTypeGroupDataModel userTypeGroupDataModel)
     {
         string sql = @"UPDATE UserTypeGroups SET 
                      Name = @Name, 
@@ -160,7 +160,7 @@ public class UserTypeGroupRepository : BaseDataRepository<UserTypeGroupDataModel
                      Value = @Value
                  WHERE Id = @Id";
         // Fields is ignored here. Only the group's own columns are written.
-        var parameters = new { nodeTypeGroupDataModel.Id, nodeTypeGroupDataModel.Name, nodeTypeGroupDataModel.Type, nodeTypeGroupDataModel.UserTypeId, nodeTypeGroupDataModel.Value, nodeTypeGroupDataModel.SortOrder};
-        return Update(nodeTypeGroupDataModel.Id, sql, parameters);
+        var parameters = new { userTypeGroupDataModel.Id, userTypeGroupDataModel.Name, userTypeGroupDataModel.Type, userTypeGroupDataModel.UserTypeId, userTypeGroupDataModel.Value, userTypeGroupDataModel.SortOrder};
+        return Update(userTypeGroupDataModel.Id, sql, parameters);
     }
 }

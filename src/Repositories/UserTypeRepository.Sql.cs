@@ -55,8 +55,8 @@ namespace RallaTro.IO.Data.Repositories
 
             // GetById returns null for Guid.Empty, so a model with an empty Id always takes the
             // insert path.
-            var existingRepo = GetById(userTypeDataModel.Id);
-            if (existingRepo == null)
+            var existingUserType = GetById(userTypeDataModel.Id);
+            if (existingUserType == null)
             {
                 this.Create(userTypeDataModel);
                 return true;

@@ -26,22 +26,22 @@ public class NodePathService
             return string.Empty;
         }
 
-        var currenNode = node;
+        var currentNode = node;
         var path = new List<string>();
 
         // Start from the node and go up the hierarchy
-        path.Add(currenNode.Name);
-        while (!currenNode.ParentId.Equals(Guid.Empty))
+        path.Add(currentNode.Name);
+        while (!currentNode.ParentId.Equals(Guid.Empty))
         {
-            currenNode = _nodeRepository.GetById(currenNode.ParentId);
+            currentNode = _nodeRepository.GetById(currentNode.ParentId);
             // A missing parent or a node listed as its own parent ends the walk; that node's name
             // is not added. Longer cycles are not detected.
-            if (currenNode == null || currenNode.ParentId.Equals(currenNode.Id))
+            if (currentNode == null || currentNode.ParentId.Equals(currentNode.Id))
             {
                 break;
             }
 
-            path.Add(currenNode.Name);
+            path.Add(currentNode.Name);
         }
 
         path.Reverse();
