@@ -95,7 +95,7 @@ namespace RallaTro.IO.Data.Repositories
         {
             // A null or empty id returns null without a query. Root-level nodes therefore get a
             // null parent here.
-            if (id == null || id == null || Guid.Empty.Equals(id))
+            if (id == null || Guid.Empty.Equals(id))
             {
                 return null;
             }
@@ -107,7 +107,7 @@ namespace RallaTro.IO.Data.Repositories
         /// </summary>
         public IEnumerable<NodeDataModel?> GetByNodeTypeId(Guid? nodeTypeId, bool includeDeleted = false)
         {
-            if (nodeTypeId == null || nodeTypeId == null || Guid.Empty.Equals(nodeTypeId))
+            if (nodeTypeId == null || Guid.Empty.Equals(nodeTypeId))
             {
                 return null;
             }

@@ -303,18 +303,14 @@ public class NodeVersionRepository : BaseDataRepository<NodeVersionDataModel>, I
     {
         var filter = new { IsDeleted = true };
 
-        var records = Get(filter, chaining: ChainingEnum.AND,
+        return Get(filter, chaining: ChainingEnum.AND,
             orderByColumn: "Id", amount: -1, useCache: false);
-
-        return records;
     }
 
     public int GetDeletedCount()
     {
         var filter = new { IsDeleted = true };
 
-        var count = Count(filter, chaining: ChainingEnum.AND, useCache: false);
-
-        return count;
+        return Count(filter, chaining: ChainingEnum.AND, useCache: false);
     }
 }

@@ -105,8 +105,7 @@ public class UserFieldRepository : BaseDataRepository<UserFieldDataModel>, IData
 
     public bool DeleteByUserId(Guid id) {
         var whereClause = new {UserId = id };
-        // The cast to object selects the base Delete overload that takes a where-clause object, so
-        // every field value of the user is removed.
-        return Delete((object)whereClause);
+        // The base Delete with a where-clause object removes every field value of the user.
+        return Delete(whereClause);
     }
 }

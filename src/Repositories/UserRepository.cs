@@ -278,7 +278,7 @@ public class UserRepository : BaseDataRepository<UserDataModel>, IDataRepository
     {
         // A missing or empty type id returns null, not an empty sequence, so callers must
         // null-check before enumerating.
-        if (!userTypeId.HasValue || userTypeId == Guid.Empty || Guid.Empty.Equals(userTypeId))
+        if (!userTypeId.HasValue || userTypeId == Guid.Empty)
         {
             return null;
         }

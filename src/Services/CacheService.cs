@@ -86,7 +86,7 @@ public class CacheService
 
     public long GetSizeOfEnumerable<T>(IEnumerable<T> enumerable)
     {
-        var size = (long)0;
+        long size = 0;
         foreach (var item in enumerable)
         {
             if (item == null)
