@@ -23,7 +23,7 @@ public class ApiKeyTests(DataFixture fixture) : IClassFixture<DataFixture>
         new() { AccessToken = "token-" + Guid.NewGuid(), ApiKeyId = apiKeyId, ValidUntil = new DateTime(2030, 1, 2, 3, 4, 5) };
 
     [Fact]
-    public void J23_ClientIsFoundByItsThreeCredentials()
+    public void ClientIsFoundByItsThreeCredentials()
     {
         var key = NewKey("portal");
         Assert.True(_keys.Create(key));
@@ -78,7 +78,7 @@ public class ApiKeyTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J24_TokenIsFoundByItsTextAndByItsKey()
+    public void TokenIsFoundByItsTextAndByItsKey()
     {
         var key = NewKey("tokens");
         Assert.True(_keys.Create(key));

@@ -10,7 +10,7 @@ public class BlobTests(DataFixture fixture) : IClassFixture<DataFixture>
     private static byte[] Bytes(int length, int seed) => Enumerable.Range(0, length).Select(i => (byte)(i * seed + i / 256)).ToArray();
 
     [Fact]
-    public void J14_StoredBytesComeBackUnchanged()
+    public void StoredBytesComeBackUnchanged()
     {
         byte[] data = [0, 1, 2, 255, 0, 128];
         var stored = _blobs.Store(data, "logo", "image/png", ".png");

@@ -12,7 +12,7 @@ public class CacheServiceTests(DataFixture fixture) : IClassFixture<DataFixture>
     private static IEnumerable<string> RepositoryNames => DataHost.RepositoriesInForeignKeyOrder.Select(t => t.Name).Order();
 
     [Fact]
-    public void J29_RepositoriesAreListedWithSizeAndCountAndClearEmptiesOne()
+    public void RepositoriesAreListedWithSizeAndCountAndClearEmptiesOne()
     {
         Assert.Equal(RepositoryNames, _caches.GetAllDatabaseCaches().Select(c => c.Name).Order());
 

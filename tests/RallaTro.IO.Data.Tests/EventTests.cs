@@ -11,7 +11,7 @@ public class EventTests(DataFixture fixture) : IClassFixture<DataFixture>
         new() { Type = type, TimeStamp = at, Sent = sent, NodeId = Guid.NewGuid(), UserId = Guid.NewGuid(), Data = "{}" };
 
     [Fact]
-    public void J26_EventsComeNewestFirstAndPaged()
+    public void EventsComeNewestFirstAndPaged()
     {
         // Year 2099 keeps these the newest events of the class; even days are sent.
         var before = _events.Count();
@@ -51,7 +51,7 @@ public class EventTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J27_RunsAreListedPerJobKey()
+    public void RunsAreListedPerJobKey()
     {
         var history = fixture.Get<CronJobHistoryRepository>();
         var key = "publish-" + Guid.NewGuid();

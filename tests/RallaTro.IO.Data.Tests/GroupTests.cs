@@ -16,7 +16,7 @@ public class GroupTests(DataFixture fixture) : IClassFixture<DataFixture>
     private static GenericPermissionModel Permissions(string? json) => JsonSerializer.Deserialize<GenericPermissionModel>(json!)!;
 
     [Fact]
-    public void J21_GroupPermissionsRoundTripAsJson()
+    public void GroupPermissionsRoundTripAsJson()
     {
         var tag = Tag();
         var permissions = new GenericPermissionModel
@@ -65,7 +65,7 @@ public class GroupTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J22_MembershipsFoundFromEitherSide()
+    public void MembershipsFoundFromEitherSide()
     {
         var tag = Tag();
         var (ann, bob) = (NewUser("ann" + tag), NewUser("bob" + tag));

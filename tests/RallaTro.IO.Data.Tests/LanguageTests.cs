@@ -8,7 +8,7 @@ public class LanguageTests(DataFixture fixture) : IClassFixture<DataFixture>
     private readonly LanguageRepository _languages = fixture.Get<LanguageRepository>();
 
     [Fact]
-    public void J12_CultureLookupAndFallbackRoundTrip()
+    public void CultureLookupAndFallbackRoundTrip()
     {
         var english = new LanguageDataModel { Name = "English", Culture = "en" };
         var german = new LanguageDataModel { Name = "Deutsch", Culture = "de", FallbackLanguageId = english.Id };

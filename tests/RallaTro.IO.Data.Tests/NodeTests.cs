@@ -12,7 +12,7 @@ public class NodeTests(DataFixture fixture) : IClassFixture<DataFixture>
     private readonly Guid _nodeTypeId = fixture.Get<NodeTypeRepository>().Create("contentType", "Page", Guid.Empty).Id;
 
     [Fact]
-    public void J2_ChildrenAreFilteredByTypeAndSortedAndShowASaveAtOnce()
+    public void ChildrenAreFilteredByTypeAndSortedAndShowASaveAtOnce()
     {
         var root = _nodes.Create("Root", _nodeTypeId, Guid.Empty, 0);
         var second = _nodes.Create("Second", _nodeTypeId, root.Id, 2);
@@ -41,7 +41,7 @@ public class NodeTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J3_SoftDeleteRestoreAndDeleteFinal()
+    public void SoftDeleteRestoreAndDeleteFinal()
     {
         var parent = _nodes.Create("Parent", _nodeTypeId, Guid.Empty, 0);
         var child = _nodes.Create("Child", _nodeTypeId, parent.Id, 0);
@@ -68,7 +68,7 @@ public class NodeTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J4_PathsAndAncestry()
+    public void PathsAndAncestry()
     {
         var paths = fixture.Get<NodePathService>();
         var home = _nodes.Create("Home", _nodeTypeId, Guid.Empty, 0);

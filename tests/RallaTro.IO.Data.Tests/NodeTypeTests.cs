@@ -18,7 +18,7 @@ public class NodeTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
     };
 
     [Fact]
-    public void J8_NewTypesSortAfterTheirSiblingsAndSaveSyncsGroups()
+    public void NewTypesSortAfterTheirSiblingsAndSaveSyncsGroups()
     {
         var root = _types.Create("folder", "Base", Guid.Empty);
         var page = _types.Create("contentType", "Page", root.Id);
@@ -58,7 +58,7 @@ public class NodeTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J9_GroupAndFieldSyncDeletesUpdatesAndInserts()
+    public void GroupAndFieldSyncDeletesUpdatesAndInserts()
     {
         var type = _types.Create("contentType", "Article", Guid.Empty);
         var kept = Group("Content", "Title", "Teaser");
@@ -106,7 +106,7 @@ public class NodeTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J10_ResolveDefaultAndReusableGroups()
+    public void ResolveDefaultAndReusableGroups()
     {
         var seo = _types.Create("contentType", "Seo", Guid.Empty, isReusable: true);
         var social = Group("Social", "Image");

@@ -6,7 +6,7 @@ namespace RallaTro.IO.Data.Tests;
 public class NodeUrlAndRelationTests(DataFixture fixture) : IClassFixture<DataFixture>
 {
     [Fact]
-    public void J11_UrlOfANodeInALanguageAndPagesOrderedByUrl()
+    public void UrlOfANodeInALanguageAndPagesOrderedByUrl()
     {
         var urls = fixture.Get<NodeUrlRepository>();
         var (nodeId, english, german) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
@@ -34,7 +34,7 @@ public class NodeUrlAndRelationTests(DataFixture fixture) : IClassFixture<DataFi
     }
 
     [Fact]
-    public void J13_RelationsAreFoundFromBothSidesAndDeleteAllEmptiesTheTable()
+    public void RelationsAreFoundFromBothSidesAndDeleteAllEmptiesTheTable()
     {
         var relations = fixture.Get<RelationRepository>();
         var (source, version, target) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());

@@ -32,7 +32,7 @@ public class NodeVersionTests : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J5_LatestVersionPerLanguageAndStateAndSavedFields()
+    public void LatestVersionPerLanguageAndStateAndSavedFields()
     {
         var first = AddVersion(1, isPublished: true);
         var second = AddVersion(2, isPublished: false);
@@ -70,7 +70,7 @@ public class NodeVersionTests : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J6_VersionRecycleBin()
+    public void VersionRecycleBin()
     {
         var kept = AddVersion(1, isPublished: true);
         var removed = AddVersion(2, isPublished: true);
@@ -96,7 +96,7 @@ public class NodeVersionTests : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J7_FieldValuesAndGuidLookups()
+    public void FieldValuesAndGuidLookups()
     {
         var (oldGuid, publishedGuid, draftGuid) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         var fieldId = Guid.NewGuid();

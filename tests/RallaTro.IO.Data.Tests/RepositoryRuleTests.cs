@@ -25,7 +25,7 @@ public class CacheTests(DataFixture fixture) : IClassFixture<DataFixture>
         _languages.RunSql(c => c.Execute("UPDATE Languages SET Name = @Name WHERE Id = @Id", new { Name = name, Id = id }));
 
     [Fact]
-    public void J28_ReadsComeFromTheCacheAsCopiesAndTheFiguresFollowIt()
+    public void ReadsComeFromTheCacheAsCopiesAndTheFiguresFollowIt()
     {
         var language = Add("cached");
         Assert.Equal(0, _languages.GetCacheCount());

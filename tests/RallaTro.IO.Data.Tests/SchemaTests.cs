@@ -9,7 +9,7 @@ namespace RallaTro.IO.Data.Tests;
 public class SchemaTests(DataFixture fixture) : IClassFixture<DataFixture>
 {
     [Fact]
-    public void J1_EveryTableIsCreatedDroppedAndCreatedAgain()
+    public void EveryTableIsCreatedDroppedAndCreatedAgain()
     {
         fixture.Get<LanguageRepository>().Create(new LanguageDataModel { Name = "English", Culture = "en" });
 

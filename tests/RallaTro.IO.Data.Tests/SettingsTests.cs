@@ -8,7 +8,7 @@ public class SettingsTests(DataFixture fixture) : IClassFixture<DataFixture>
     private readonly SettingsRepository _settings = fixture.Get<SettingsRepository>();
 
     [Fact]
-    public void J25_PublicAndPrivateSettingsOfOneNameStayApart()
+    public void PublicAndPrivateSettingsOfOneNameStayApart()
     {
         var open = new SettingsDataModel { Name = "SiteTitle", Value = "Ralla", IsPublic = true };
         var hidden = new SettingsDataModel { Name = "SiteTitle", Value = "internal", IsPublic = false };

@@ -17,7 +17,7 @@ public class UserTests(DataFixture fixture) : IClassFixture<DataFixture>
     };
 
     [Fact]
-    public void J15_UsersRoundTripAndSecretsOnlyInCompleteRead()
+    public void UsersRoundTripAndSecretsOnlyInCompleteRead()
     {
         var (type, tag) = (Guid.NewGuid(), Tag());
         var filter = new { UserTypeId = type };
@@ -86,7 +86,7 @@ public class UserTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J16_EachCredentialUpdateWritesOnlyItsOwnColumns()
+    public void EachCredentialUpdateWritesOnlyItsOwnColumns()
     {
         var user = NewUser(Guid.NewGuid(), "cred" + Tag());
         _users.Create(user);
@@ -125,7 +125,7 @@ public class UserTests(DataFixture fixture) : IClassFixture<DataFixture>
     ];
 
     [Fact]
-    public void J17_FieldValuesFoundByFieldIdAndDeletedWithUser()
+    public void FieldValuesFoundByFieldIdAndDeletedWithUser()
     {
         var user = NewUser(Guid.NewGuid(), "fields" + Tag());
         _users.Create(user);

@@ -20,7 +20,7 @@ public class UserTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
     };
 
     [Fact]
-    public void J18_UserTypesSortSaveAndDelete()
+    public void UserTypesSortSaveAndDelete()
     {
         var (parent, tag) = (Guid.NewGuid(), Tag());
         var editor = _types.Create("Editor" + tag, parent);
@@ -106,7 +106,7 @@ public class UserTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J19_GroupsAndFieldsOfAUserType()
+    public void GroupsAndFieldsOfAUserType()
     {
         var type = _types.Create("Fields" + Tag(), Guid.NewGuid());
         var group = new UserTypeGroupDataModel { Name = "Profile", Type = "DefaultGroup", UserTypeId = type.Id, Value = "v1" };
@@ -141,7 +141,7 @@ public class UserTypeTests(DataFixture fixture) : IClassFixture<DataFixture>
     }
 
     [Fact]
-    public void J20_ResolveGroupsGivesDefaultGroupsTheirFieldsOnEveryCall()
+    public void ResolveGroupsGivesDefaultGroupsTheirFieldsOnEveryCall()
     {
         var type = _types.Create("Resolve" + Tag(), Guid.NewGuid());
         type.Groups = [Group("Main", 0, "A", "B"), Group("Side", 1, "C")];
