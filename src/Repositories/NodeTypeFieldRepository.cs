@@ -9,7 +9,7 @@ namespace RallaTro.IO.Data.Repositories
     public class NodeTypeFieldRepository : BaseDataRepository<NodeTypeFieldDataModel>, IDataRepository<NodeTypeFieldDataModel>
     {
         /// <summary>
-        /// This list is never read in the code shown.
+        /// This list is never read.
         /// </summary>
         List<NodeTypeFieldDataModel> _fields = new List<NodeTypeFieldDataModel>();
 

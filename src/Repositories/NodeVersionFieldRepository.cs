@@ -22,8 +22,8 @@ public class NodeVersionFieldRepository : BaseDataRepository<NodeFieldDataModel>
         var sql =
             @"INSERT INTO NodeVersionField (Id, VersionId, FieldId, Value, SortOrder, DataSetRowId) VALUES (@Id, @VersionId, @FieldId, @Value, @SortOrder, @DataSetRowId)";
 
-        // The third argument to the base Create is true here but false for versions, so the two
-        // tables are inserted differently by the base class.
+        // reInitCache is true here, so a new field drops this repository's whole cache; versions
+        // pass false and clear only the ids they touch.
         Create(sql, nodeFieldDataModel, true);
         return true;
     }

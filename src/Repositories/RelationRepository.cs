@@ -77,7 +77,7 @@ public class RelationRepository : BaseDataRepository<RelationDataModel>, IDataRe
         var sql = @"INSERT INTO Relations (Id, SourceId, SourceVersionId, SourceType, TargetId, TargetType, FieldId) 
                         VALUES (@Id, @SourceId, @SourceVersionId, @SourceType, @TargetId, @TargetType, @FieldId)";
 
-        // Inserts with the same third argument as field rows.
+        // reInitCache is true, as for field rows.
         Create(sql, relationDataModel, true);
 
         return true;
@@ -102,7 +102,7 @@ public class RelationRepository : BaseDataRepository<RelationDataModel>, IDataRe
 
     public new int Count()
     {
-        // A null filter counts every row; relations is true here, whereas deleted versions are
+        // A null filter counts every row; useCache is true here, whereas deleted versions are
         // counted with false.
         return Count(null, chaining: ChainingEnum.AND, useCache: true);
     }

@@ -104,7 +104,7 @@ public class UserRepository : BaseDataRepository<UserDataModel>, IDataRepository
     }
 
     /// <summary>
-    /// Gets the count of the given Repository-table, using the <see cref="ITableTracker.TableName"/> 
+    /// Gets the count of the given Repository-table, using the <see cref="BaseDataRepository{T}.TableName"/> 
     /// </summary>
     /// <returns>A <see cref="int"/> that represents the count.</returns>
     public int Count(object parameters = null)
