@@ -101,10 +101,12 @@ namespace RallaTro.IO.Data.Repositories
         {
             // Get existing fields
             var existingFields = this.GetByGroupId(group.Id);
+            // A group without a field list counts as one with no fields.
+            var fields = group.Fields ?? new List<NodeTypeFieldDataModel>();
             // existingFields is a query result, so it is turned into a list here, before any
             // deletes, to keep the set of rows to remove from shifting.
             var fieldsToDelete = existingFields
-                .Where(c => !(group.Fields ?? new List<NodeTypeFieldDataModel>()).Any(f => f.Id.Equals(c.Id)))
+                .Where(c => !fields.Any(f => f.Id.Equals(c.Id)))
                 .ToList();
 
             foreach (var f in fieldsToDelete)
@@ -113,7 +115,7 @@ namespace RallaTro.IO.Data.Repositories
             }
 
             // Update or add fields
-            foreach (var field in group.Fields ?? new List<NodeTypeFieldDataModel>())
+            foreach (var field in fields)
             {
                 var existingField = existingFields.FirstOrDefault(c => c.Id.Equals(field.Id));
                 if (existingField != null)
